@@ -874,6 +874,7 @@ namespace LibraryStorage
                 SQLiteDataReader reader = cmd.ExecuteReader();
                 // The entry with the smallest Id is treated as the oldest and removed at 50 or
                 // more entries, so the table never grows past 50 rows.
+                reader.Read();
                 if (int.Parse(reader.GetValue(0).ToString()) >= 50)
                 {
                     cmd = new SQLiteCommand("DELETE FROM Recent WHERE Id = (SELECT min(Id) FROM Recent)",
@@ -889,6 +890,7 @@ namespace LibraryStorage
                 // KEY only while no other insert runs in between.
                 cmd = new SQLiteCommand("SELECT max(Id) FROM Recent", _conn);
                 SQLiteDataReader cmdReader = cmd.ExecuteReader();
+                cmdReader.Read();
                 recent.Id = int.Parse(cmdReader.GetValue(0).ToString());
                 cmdReader.Close();
             }
@@ -912,7 +914,7 @@ namespace LibraryStorage
          * @param values The values to enter into the database.
          * @return If the operation completed successfully.
          */
-        public bool SendSQLCommand(String command, String[] keywords, Object[] values)
+        public bool SendSQLCommand(String command, String[] keywords, params Object[] values)
         {
             // A length mismatch returns false without touching _lastError.
             if (keywords.Length != values.Length)
@@ -1002,6 +1004,7 @@ namespace LibraryStorage
                 // methods. No other insert may run between these two statements.
                 cmd = new SQLiteCommand("SELECT max(Id) FROM Songs", _conn);
                 SQLiteDataReader reader = cmd.ExecuteReader();
+                reader.Read();
                 int songId = int.Parse(reader.GetValue(0).ToString());
                 reader.Close();
                 String extDirName = null;
@@ -1175,6 +1178,7 @@ namespace LibraryStorage
                 cmd.ExecuteNonQuery();
                 cmd = new SQLiteCommand("SELECT max(Id) FROM Books", _conn);
                 SQLiteDataReader reader = cmd.ExecuteReader();
+                reader.Read();
                 int dbId = int.Parse(reader.GetValue(0).ToString());
                 reader.Close();
                 cmd = new SQLiteCommand("INSERT INTO BookSongs (BookId,SongId) VALUES (@bookId,@songId)",
@@ -1212,6 +1216,7 @@ namespace LibraryStorage
                 cmd.ExecuteNonQuery();
                 cmd = new SQLiteCommand("SELECT max(Id) FROM Artists", _conn);
                 SQLiteDataReader reader = cmd.ExecuteReader();
+                reader.Read();
                 int dbId = int.Parse(reader.GetValue(0).ToString());
                 reader.Close();
                 cmd = new SQLiteCommand("INSERT INTO ArtistsBooks (ArtistId,BookId) VALUES (@artistId,@bookId)",
@@ -1252,6 +1257,7 @@ namespace LibraryStorage
                 cmd.ExecuteNonQuery();
                 cmd = new SQLiteCommand("SELECT max(Id) FROM Genres", _conn);
                 SQLiteDataReader reader = cmd.ExecuteReader();
+                reader.Read();
                 int dbId = int.Parse(reader.GetValue(0).ToString());
                 reader.Close();
                 cmd = new SQLiteCommand("INSERT INTO GenresSongs (GenreId,SongId) VALUES (@genreId,@songId)",

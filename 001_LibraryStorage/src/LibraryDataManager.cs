@@ -297,7 +297,14 @@ namespace LibraryStorage
         /// </summary>
         public void RemoveSong(Song song)
         {
+            Artist artist = FindArtist(song.Artist);
+            Book book = FindBook(song.Book);
+            Genre genre = FindGenre(song.Genre);
             base.RemoveSong(song);
+            // The database rows of an emptied book, artist or genre are gone, so are their objects.
+            if (book != null && book.Songs.Count == 0) RemoveBook(book, song.Book);
+            if (artist != null && artist.Songs.Count == 0) RemoveArtist(artist, song.Artist);
+            if (genre != null && genre.Songs.Count == 0) RemoveGenre(genre, song.Genre);
 
             _songs.Remove(song);
             _songMapping.Remove(song.Id);
@@ -372,8 +379,9 @@ namespace LibraryStorage
                 ///Get the last id
                 SQLiteCommand query = new SQLiteCommand("SELECT max(Id) FROM Setlists", _conn);
                 SQLiteDataReader result = query.ExecuteReader();
-                // The reader is not advanced with Read before GetValue. If parsing or reading
-                // throws, the catch returns null, but the row may already be inserted.
+                // If parsing or reading throws, the catch returns null, but the row may already
+                // be inserted.
+                result.Read();
                 int id = Int32.Parse(result.GetValue(0).ToString());
 
                 //Create the object
@@ -408,6 +416,7 @@ namespace LibraryStorage
                 ///Get the last id
                 SQLiteCommand query = new SQLiteCommand("SELECT max(Id) FROM Collections", _conn);
                 SQLiteDataReader result = query.ExecuteReader();
+                result.Read();
                 int id = Int32.Parse(result.GetValue(0).ToString());
 
                 //Create the object
@@ -448,6 +457,7 @@ namespace LibraryStorage
                 ///Get the last id
                 SQLiteCommand query = new SQLiteCommand("SELECT max(Id) FROM Bookmarks", _conn);
                 SQLiteDataReader result = query.ExecuteReader();
+                result.Read();
                 int id = Int32.Parse(result.GetValue(0).ToString());
 
                 //Cleanup
@@ -496,6 +506,7 @@ namespace LibraryStorage
                 ///Get the last id
                 SQLiteCommand query = new SQLiteCommand("SELECT max(Id) FROM CustomGenres", _conn);
                 SQLiteDataReader result = query.ExecuteReader();
+                result.Read();
                 int id = Int32.Parse(result.GetValue(0).ToString());
                 result.Close();
 

@@ -450,9 +450,11 @@ namespace LibraryStorage
 			foreach(string s in song.LocalImages)
 				_localImages.Add(s);
 
+			_audioTitles.Clear();
 			foreach(string s in song.AudioTitles)
 				_audioTitles.Add(s);
 
+			_audioFiles.Clear();
 			foreach(string s in song.AudioFiles)
 				_audioFiles.Add(s);
 
