@@ -14,11 +14,11 @@ namespace HockeyApp
             get { return _instance; }
         }
 
-        public Application Application { get; private set; }
-        public AppDomain Domain { get; private set; }
-        public string AppId { get; private set; }
-        public string PackageName { get; private set; }
-        public string CompanyName { get; private set; }
+        private Application _app;
+        private AppDomain _domain;
+        private string _appId;
+        private string _packageName;
+        private string _companyName;
 
         private CrashHandler()
         {
@@ -26,11 +26,11 @@ namespace HockeyApp
 
         public void Configure(Application app, AppDomain domain, string appId, string packageName, string companyName)
         {
-            Application = app;
-            Domain = domain;
-            AppId = appId;
-            PackageName = packageName;
-            CompanyName = companyName;
+            _app = app;
+            _domain = domain;
+            _appId = appId;
+            _packageName = packageName;
+            _companyName = companyName;
         }
 
         /// <summary>
