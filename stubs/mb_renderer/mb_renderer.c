@@ -11,19 +11,22 @@
 #include <string.h>
 
 #ifdef _WIN32
+#ifndef _WIN32_WINNT
+#define _WIN32_WINNT 0x0600 /* SRWLOCK, Windows Vista and later */
+#endif
 #include <windows.h>
 #define MB_EXPORT __declspec(dllexport)
 #define MB_CALL __cdecl
-static SRWLOCK _lock = SRWLOCK_INIT;
-#define LOCK() AcquireSRWLockExclusive(&_lock)
-#define UNLOCK() ReleaseSRWLockExclusive(&_lock)
+static SRWLOCK s_lock = SRWLOCK_INIT;
+#define LOCK() AcquireSRWLockExclusive(&s_lock)
+#define UNLOCK() ReleaseSRWLockExclusive(&s_lock)
 #else
 #include <pthread.h>
 #define MB_EXPORT __attribute__((visibility("default")))
 #define MB_CALL
-static pthread_mutex_t _lock = PTHREAD_MUTEX_INITIALIZER;
-#define LOCK() pthread_mutex_lock(&_lock)
-#define UNLOCK() pthread_mutex_unlock(&_lock)
+static pthread_mutex_t s_lock = PTHREAD_MUTEX_INITIALIZER;
+#define LOCK() pthread_mutex_lock(&s_lock)
+#define UNLOCK() pthread_mutex_unlock(&s_lock)
 #endif
 
 /* The open documents. Ids only grow, so an id that was cleared never names a later document. */
@@ -33,10 +36,10 @@ typedef struct
     int pageCount;
 } Document;
 
-static Document *_docs = NULL;
-static int _docCount = 0;
-static int _docCapacity = 0;
-static int _nextId = 0;
+static Document *s_docs = NULL;
+static int s_docCount = 0;
+static int s_docCapacity = 0;
+static int s_nextId = 0;
 
 /* Whitespace and delimiters end a PDF name; any other byte continues it. */
 static int ends_name(const unsigned char *p, const unsigned char *end)
@@ -76,9 +79,9 @@ static int count_pages(const unsigned char *data, size_t size)
 static int find_document(int documentId)
 {
     int i;
-    for (i = 0; i < _docCount; i++)
+    for (i = 0; i < s_docCount; i++)
     {
-        if (_docs[i].id == documentId)
+        if (s_docs[i].id == documentId)
         {
             return i;
         }
@@ -140,22 +143,22 @@ MB_EXPORT int MB_CALL LoadPdf(const char *fileName, int tryrepair, int *needPass
     }
 
     LOCK();
-    if (_docCount == _docCapacity)
+    if (s_docCount == s_docCapacity)
     {
-        int capacity = _docCapacity == 0 ? 8 : _docCapacity * 2;
-        Document *docs = (Document *)realloc(_docs, capacity * sizeof(Document));
+        int capacity = s_docCapacity == 0 ? 8 : s_docCapacity * 2;
+        Document *docs = (Document *)realloc(s_docs, capacity * sizeof(Document));
         if (docs != NULL)
         {
-            _docs = docs;
-            _docCapacity = capacity;
+            s_docs = docs;
+            s_docCapacity = capacity;
         }
     }
-    if (_docCount < _docCapacity)
+    if (s_docCount < s_docCapacity)
     {
-        id = _nextId++;
-        _docs[_docCount].id = id;
-        _docs[_docCount].pageCount = pages;
-        _docCount++;
+        id = s_nextId++;
+        s_docs[s_docCount].id = id;
+        s_docs[s_docCount].pageCount = pages;
+        s_docCount++;
     }
     UNLOCK();
     return id;
@@ -169,7 +172,7 @@ MB_EXPORT int MB_CALL GetPdfPageCount(int documentId)
     index = find_document(documentId);
     if (index >= 0)
     {
-        count = _docs[index].pageCount;
+        count = s_docs[index].pageCount;
     }
     UNLOCK();
     return count;
@@ -198,7 +201,7 @@ MB_EXPORT void MB_CALL RenderBitmap(int documentId, int pageNum, double zoom, in
     index = find_document(documentId);
     if (index >= 0)
     {
-        pageCount = _docs[index].pageCount;
+        pageCount = s_docs[index].pageCount;
     }
     UNLOCK();
     if (pageNum < 0 || pageNum >= pageCount)
@@ -253,15 +256,15 @@ MB_EXPORT int MB_CALL ClearDocument(int documentId)
     index = find_document(documentId);
     if (index >= 0)
     {
-        _docs[index] = _docs[_docCount - 1];
-        _docCount--;
+        s_docs[index] = s_docs[s_docCount - 1];
+        s_docCount--;
         result = 0;
     }
-    if (_docCount == 0)
+    if (s_docCount == 0)
     {
-        free(_docs);
-        _docs = NULL;
-        _docCapacity = 0;
+        free(s_docs);
+        s_docs = NULL;
+        s_docCapacity = 0;
     }
     UNLOCK();
     return result;
