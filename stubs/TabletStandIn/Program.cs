@@ -406,12 +406,14 @@ namespace TabletStandIn
                             bool audio = ReadBool(input);
                             bool removable = ReadBool(input);
                             Log("BACKUP_START audio " + audio + ", removable " + removable);
-                            if (backup == null || backup.IsCompleted)
+                            // A backup still winding down after a cancel ends (with its 112) first.
+                            if (backup != null)
                             {
-                                cancel = new CancellationTokenSource();
-                                CancellationToken token = cancel.Token;
-                                backup = Task.Run(() => Backup(output, audio, removable, token));
+                                backup.Wait();
                             }
+                            cancel = new CancellationTokenSource();
+                            CancellationToken token = cancel.Token;
+                            backup = Task.Run(() => Backup(output, audio, removable, token));
                             break;
                         case 11: //BACKUP_CANCEL
                             Log("BACKUP_CANCEL");
