@@ -800,7 +800,7 @@ namespace LibraryStorage
             // are untouched.
             String createSql = "CREATE TABLE IF NOT EXISTS Annotations(Id INTEGER PRIMARY KEY,SongId INTEGER,Page INTEGER,Type INTEGER"
                 + ",Color INTEGER,StampIndex INTEGER,MarkerWidth INTEGER,FontFamily INTEGER,FontSize INTEGER,FontStyle INTEGER,Text TEXT"
-                + ",CustomSymbol VARCHAR(255),DrawMode INTEGER,Group INTEGER)";
+                + ",CustomSymbol VARCHAR(255),DrawMode INTEGER,\"Group\" INTEGER)";
 
             SQLiteCommand sql = new SQLiteCommand(createSql, _conn);
             sql.ExecuteNonQuery();
