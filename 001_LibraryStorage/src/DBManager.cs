@@ -315,12 +315,13 @@ namespace LibraryStorage
                     sql.ExecuteNonQuery();
 
                     // The audio rows from the old Songs columns are written to the new Audios
-                    // table after the rebuild. The SongId column is left unset.
+                    // table after the rebuild, each linked to the song it came from.
                     for (int i = 0; i < audioFiles.Count; i++)
                     {
                         sql = new SQLiteCommand(
-                            "INSERT INTO Audios (File,Title) VALUES (@file,@title)",
+                            "INSERT INTO Audios (SongId,File,Title) VALUES (@song,@file,@title)",
                             _conn);
+                        sql.Parameters.AddWithValue("@song", oldIds[i]);
                         sql.Parameters.AddWithValue("@file", audioFiles[i]);
                         sql.Parameters.AddWithValue("@title", audioTitles[i]);
                         sql.ExecuteNonQuery();
