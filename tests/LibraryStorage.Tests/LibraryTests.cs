@@ -220,9 +220,10 @@ namespace LibraryStorage.Tests
         }
 
         // A library written by an older tablet is upgraded on open; the version-5 step re-types
-        // only old video records, never the song source types 0..6.
+        // only old video records, never the song source types 0..6, and moves each song's audio
+        // track from its Songs row to the Audios table.
         [Fact]
-        public void OlderUserVersionKeepsSourceTypes()
+        public void OlderUserVersionKeepsSourceTypesAndAudio()
         {
             LibraryDataManager ldm = Open();
             for (int type = 0; type <= 6; type++)
@@ -231,7 +232,10 @@ namespace LibraryStorage.Tests
                     new List<string>(), new List<string>(), new List<float> { 100 }, 0, 0, "", 0, "", "", "", false, false));
             }
             ldm.CloseDatabase();
-            // A version-4 file has no Metronomes.Mode yet; the version-5 step adds it.
+            // A version-4 file keeps audio in Songs and has no Metronomes.Mode yet.
+            Scalar("ALTER TABLE Songs ADD COLUMN AudioTitle VARCHAR(255)");
+            Scalar("ALTER TABLE Songs ADD COLUMN AudioFile VARCHAR(255)");
+            Scalar("UPDATE Songs SET AudioTitle = 'Take', AudioFile = '/in/take.mp3' WHERE Title = 'Song 3'");
             Scalar("DROP TABLE Metronomes");
             Scalar("CREATE TABLE Metronomes(Id INTEGER PRIMARY KEY,SongId INTEGER,Tempo INTEGER,Sig1 INTEGER,Sig2 INTEGER,Subdivision INTEGER,SoundFX INTEGER,AccentFirst INTEGER,Volume INTEGER)");
             Scalar("PRAGMA user_version = 4");
@@ -240,6 +244,8 @@ namespace LibraryStorage.Tests
             Assert.Equal(1, Count("SELECT count(*) FROM pragma_table_info('Metronomes') WHERE name = 'Mode'"));
             Assert.Equal(Enumerable.Range(0, 7), reopened.Songs.Select(s => (int)s.Source));
             Assert.Equal(Enumerable.Range(0, 7), Scalars("SELECT SourceType FROM Songs ORDER BY Title").Select(int.Parse));
+            Assert.Equal(new[] { "Take" }, reopened.Songs[3].AudioTitles);
+            Assert.Equal(new[] { "/in/take.mp3" }, reopened.Songs[3].AudioFiles);
         }
     }
 }
