@@ -315,12 +315,13 @@ namespace LibraryStorage
                     sql.ExecuteNonQuery();
 
                     // The audio rows from the old Songs columns are written to the new Audios
-                    // table after the rebuild. The SongId column is left unset.
+                    // table after the rebuild, each linked to the song it came from.
                     for (int i = 0; i < audioFiles.Count; i++)
                     {
                         sql = new SQLiteCommand(
-                            "INSERT INTO Audios (File,Title) VALUES (@file,@title)",
+                            "INSERT INTO Audios (SongId,File,Title) VALUES (@song,@file,@title)",
                             _conn);
+                        sql.Parameters.AddWithValue("@song", oldIds[i]);
                         sql.Parameters.AddWithValue("@file", audioFiles[i]);
                         sql.Parameters.AddWithValue("@title", audioTitles[i]);
                         sql.ExecuteNonQuery();
@@ -800,7 +801,7 @@ namespace LibraryStorage
             // are untouched.
             String createSql = "CREATE TABLE IF NOT EXISTS Annotations(Id INTEGER PRIMARY KEY,SongId INTEGER,Page INTEGER,Type INTEGER"
                 + ",Color INTEGER,StampIndex INTEGER,MarkerWidth INTEGER,FontFamily INTEGER,FontSize INTEGER,FontStyle INTEGER,Text TEXT"
-                + ",CustomSymbol VARCHAR(255),DrawMode INTEGER,Group INTEGER)";
+                + ",CustomSymbol VARCHAR(255),DrawMode INTEGER,\"Group\" INTEGER)";
 
             SQLiteCommand sql = new SQLiteCommand(createSql, _conn);
             sql.ExecuteNonQuery();
