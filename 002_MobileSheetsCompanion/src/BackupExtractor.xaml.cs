@@ -41,7 +41,7 @@ namespace MobileSheetsCompanion
         /// </summary>
         private List<int> _offsets = new List<int>();
         /// <summary>
-        /// Meaningful only while _showAll is false. The "All" case also resets it to INTERNAL.
+        /// Meaningful only while _showAll is false. The "All" case also resets it to SheetMusic.
         /// </summary>
         private Song.SourceType _source;
         private bool _showAll = true;
@@ -349,29 +349,29 @@ namespace MobileSheetsCompanion
             switch (sourceTypeCombo.SelectedIndex)
             {
                 case 0:         //All
-                    _source = Song.SourceType.INTERNAL;
+                    _source = Song.SourceType.SheetMusic;
                     _showAll = true;
                     break;
-                case 1:         //Internal
-                    _source = Song.SourceType.INTERNAL;
+                case 1:         //Sheet Music
+                    _source = Song.SourceType.SheetMusic;
                     break;
-                case 2:         //SD
-                    _source = Song.SourceType.SDCARD;
+                case 2:         //Tab
+                    _source = Song.SourceType.Tab;
                     break;
-                case 3:         //USB
-                    _source = Song.SourceType.USB;
+                case 3:         //Lyrics
+                    _source = Song.SourceType.Lyrics;
                     break;
-                case 4:         //Dropbox
-                    _source = Song.SourceType.DROPBOX;
+                case 4:         //Chords
+                    _source = Song.SourceType.Chords;
                     break;
-                case 5:         //Email
-                    _source = Song.SourceType.EMAIL;
+                case 5:         //Lead Sheet
+                    _source = Song.SourceType.LeadSheet;
                     break;
-                case 6:         //Box
-                    _source = Song.SourceType.BOX;
+                case 6:         //Charts
+                    _source = Song.SourceType.Charts;
                     break;
-                case 7:         //Sync
-                    _source = Song.SourceType.SYNC;
+                case 7:         //Other
+                    _source = Song.SourceType.Other;
                     break;
             }
             FilterList();

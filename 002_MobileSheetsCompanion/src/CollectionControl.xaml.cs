@@ -727,7 +727,7 @@ namespace MobileSheetsCompanion
             //update collection songs if contains
             this._collectionSongs.Remove(song);
 
-            song.IsSetColored = false;
+            song.IsColColored = false;
 		}
 
 		private void collectionSongsList_KeyUp(object sender, KeyEventArgs e)

@@ -209,7 +209,8 @@ public partial class MainWindow : Window
 
         PreferenceDocument doc = new PreferenceDocument("main");
         if(doc.Open(false)) {
-            Settings._ignoreArticles = doc.GetBoolean("IgnoreArticles",true);
+            LibraryStorage.Settings._ignoreArticles = doc.GetBoolean("IgnoreArticles",true);
+            ignoreArticlesMenuItem.IsChecked = LibraryStorage.Settings._ignoreArticles;
         }
 
 	PreferenceDocument connDoc = new PreferenceDocument("connection_settings");
@@ -458,6 +459,7 @@ public partial class MainWindow : Window
             _ldm.RemoveSong(item);
             _displayList.Remove(item);
             setlistControl.RemoveSong(item);
+            collectionControl.RemoveSong(item);
         }
 
         // transfer the DB
@@ -682,7 +684,7 @@ public partial class MainWindow : Window
                                      (_direction == ListSortDirection.Ascending ? 1 : -1));
 
                 case ListColumn.Title:
-                    if(Settings._ignoreArticles) {
+                    if(LibraryStorage.Settings._ignoreArticles) {
                         return(String.Compare(song1.SortableTitle,song2.SortableTitle,StringComparison.CurrentCultureIgnoreCase) *
                                          (_direction == ListSortDirection.Ascending ? 1 : -1));
                     }
@@ -695,7 +697,7 @@ public partial class MainWindow : Window
                                      (_direction == ListSortDirection.Ascending ? 1 : -1));
 
                 case ListColumn.Book:
-                    if(Settings._ignoreArticles) {
+                    if(LibraryStorage.Settings._ignoreArticles) {
                         return(String.Compare(Song.GetSortableTitle(song1.Book),Song.GetSortableTitle(song2.Book),StringComparison.CurrentCultureIgnoreCase) *
                                          (_direction == ListSortDirection.Ascending ? 1 : -1));
                     }
@@ -750,29 +752,29 @@ public partial class MainWindow : Window
 
         switch(sourceTypeCombo.SelectedIndex) {
             case 0:
-                _source = Song.SourceType.NONE;
+                _source = Song.SourceType.SheetMusic;
                 _showAll = true;
                 break;
             case 1:
-                _source = Song.SourceType.NONE;
+                _source = Song.SourceType.SheetMusic;
                 break;
             case 2:
-                _source = Song.SourceType.fSHEET;
+                _source = Song.SourceType.Tab;
                 break;
             case 3:
-                _source = Song.SourceType.iFAKEBOOK;
+                _source = Song.SourceType.Lyrics;
                 break;
             case 4:
-                _source = Song.SourceType.IMPORT;
+                _source = Song.SourceType.Chords;
                 break;
             case 5:
-                _source = Song.SourceType.MYSELF;
+                _source = Song.SourceType.LeadSheet;
                 break;
             case 6:
-                _source = Song.SourceType.ONLINE;
+                _source = Song.SourceType.Charts;
                 break;
             case 7:
-                _source = Song.SourceType.REALBOOK;
+                _source = Song.SourceType.Other;
                 break;
         }
 
@@ -1412,10 +1414,10 @@ public partial class MainWindow : Window
     }
 
     private void ignoreArticlesMenuItem_Click(object sender, RoutedEventArgs e) {
-        Settings._ignoreArticles = ignoreArticlesMenuItem.IsChecked;
+        LibraryStorage.Settings._ignoreArticles = ignoreArticlesMenuItem.IsChecked;
         PreferenceDocument doc = new PreferenceDocument("main");
         if(doc.Open(true)) {
-            doc.PutValue<bool>("IgnoreArticles",Settings._ignoreArticles);
+            doc.PutValue<bool>("IgnoreArticles",LibraryStorage.Settings._ignoreArticles);
             doc.Commit();
         }
 

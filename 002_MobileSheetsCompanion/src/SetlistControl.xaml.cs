@@ -11,8 +11,6 @@ using System.ComponentModel;
 using LibraryStorage;
 using System.Xml.Schema;
 using Utility;
-using Utility.Models;
-using Utility.Modules;
 using System.Windows.Threading;
 using Utility.ServiceProviders.UI;
 

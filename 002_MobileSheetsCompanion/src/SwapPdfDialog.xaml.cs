@@ -10,7 +10,7 @@ namespace MobileSheetsCompanion
     /// <summary>
     /// Interaction logic for SwapPdfDialog.xaml
     /// </summary>
-    public partial class SwapPdfDialog : Window
+    public partial class SwapPdfDialog : Window, PreviewParent
     {
         private Song _song;
         private LibraryDataManager _ldm;
@@ -66,7 +66,7 @@ namespace MobileSheetsCompanion
                 if (_previewer == null)
                 {
                     string filename = tbNewFile.Text;
-                    _previewer = new ImagePreviewer(null, 2500, 2500, null, null, 1, false, false, false);
+                    _previewer = new ImagePreviewer(this, 2500, 2500, null, null, 1, false, false, false);
                     int newPages = _previewer.GetNumberOfPages(filename);
                     int oldPages = _song.Pages;
                     // A negative count means the page count could not be read. No song or database
