@@ -461,6 +461,8 @@ namespace MobileSheetsCompanion
 
             s.Socket.ReceiveTimeout = 0;
             s.Established = true;
+            if (s.Ended != 0)
+                return;
             Log("Connected, tablet version " + _ver);
             Call(_handler.OnDatabaseCopied);
             if (s.Ended != 0)
@@ -493,7 +495,7 @@ namespace MobileSheetsCompanion
             int index = (req == null || tabletPath == null) ? -1 : req.song.Images.IndexOf(tabletPath);
             if (index < 0)
             {
-                CopyExact(i, Stream.Null, Math.Max(ReadLong(i), 0));
+                CopyExact(i, Stream.Null, ReadLong(i));
                 return;
             }
 
