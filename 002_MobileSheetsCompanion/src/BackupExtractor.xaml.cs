@@ -543,14 +543,11 @@ namespace MobileSheetsCompanion
 
                 if (_ldm.PopulateLibraryObjects(_dbFile, true))
                 {
+                    _offsets.AddRange(new int[_ldm.Songs.Count]);
                     // With song ids, a negative id ends the list even if the database lists more
                     // songs.
                     while (index < _ldm.Songs.Count && (!hasSongId || curSongId >= 0))
                     {
-                        // The offset is recorded after the key and id, so it points at the first
-                        // image length field.
-                        _offsets.Add(pos);
-
                         Song curSong = null;
                         if (hasSongId)
                         {
@@ -569,6 +566,9 @@ namespace MobileSheetsCompanion
                             Close();
                             return;
                         }
+                        // The offset is recorded after the key and id, so it points at the first
+                        // image length field.
+                        _offsets[_ldm.Songs.IndexOf(curSong)] = pos;
 
                         //Read the image and audio files
                         for (int x = 0, bound = curSong.Images.Count; x < bound; ++x)

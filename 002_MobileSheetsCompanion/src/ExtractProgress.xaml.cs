@@ -147,6 +147,7 @@ namespace MobileSheetsCompanion
                                 {
                                     throw new InvalidDataException("Invalid entry size in backup file");
                                 }
+                                myOffset += (int)iSize + 8;
                                 if (_cancelExtract)
                                 {
                                     this.Dispatcher.Invoke(new Action(MyClose));

@@ -69,7 +69,7 @@ namespace MobileSheetsCompanion
             // This constructor builds the previewer immediately because Window_Loaded only creates
             // one for the other constructors' flow. Here the grid has not been measured yet, so
             // its actual size is still 0.
-            _previewer = new ImagePreviewer(this, imageGrid.ActualHeight, imageGrid.ActualWidth, outlineRect, imageGrid,
+            _previewer = new ImagePreviewer(this, imageGrid.ActualWidth, imageGrid.ActualHeight, outlineRect, imageGrid,
                 imageGrid.Children.Count + 1, false, false, true);
             _previewer.InitializeSetList(new[] {_curSong}, false);
             _handler = handler;
@@ -1400,7 +1400,7 @@ namespace MobileSheetsCompanion
 
             try
             {
-                _previewer = new ImagePreviewer(this, imageGrid.ActualHeight, imageGrid.ActualWidth,
+                _previewer = new ImagePreviewer(this, imageGrid.ActualWidth, imageGrid.ActualHeight,
                     outlineRect, imageGrid, imageGrid.Children.Count + 1, false, _isEdit || _isCopy, true);
                 _previewer.InitializeSetList(new[] { _curSong }, false);
             }
@@ -1435,7 +1435,7 @@ namespace MobileSheetsCompanion
 
                         try
                         {
-                            _pageCount += _previewer.AddFile(file, _usingPdfs, imageGrid.ActualHeight, imageGrid.ActualWidth, _curSong, _curSong.Pages, true);
+                            _pageCount += _previewer.AddFile(file, _usingPdfs, imageGrid.ActualWidth, imageGrid.ActualHeight, _curSong, _curSong.Pages, true);
                         }
                         catch (Exception)
                         {

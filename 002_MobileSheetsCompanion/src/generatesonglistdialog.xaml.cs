@@ -49,6 +49,8 @@ namespace MobileSheetsCompanion
         {
             switch (_sort)
             {
+                case FormatField.Title:
+                    return String.Compare(song1.Title, song2.Title, StringComparison.Ordinal) * (_ascending ? 1 : -1);
                 case FormatField.Artist:
                     return String.Compare(song1.Artist, song2.Artist, StringComparison.Ordinal) * (_ascending ? 1 : -1);
                 case FormatField.Album:
