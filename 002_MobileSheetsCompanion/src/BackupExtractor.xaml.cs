@@ -41,7 +41,7 @@ namespace MobileSheetsCompanion
         /// </summary>
         private List<int> _offsets = new List<int>();
         /// <summary>
-        /// Meaningful only while _showAll is false. The "All" case also resets it to INTERNAL.
+        /// Meaningful only while _showAll is false. The "All" case also resets it to SheetMusic.
         /// </summary>
         private Song.SourceType _source;
         private bool _showAll = true;
@@ -349,29 +349,29 @@ namespace MobileSheetsCompanion
             switch (sourceTypeCombo.SelectedIndex)
             {
                 case 0:         //All
-                    _source = Song.SourceType.INTERNAL;
+                    _source = Song.SourceType.SheetMusic;
                     _showAll = true;
                     break;
-                case 1:         //Internal
-                    _source = Song.SourceType.INTERNAL;
+                case 1:         //Sheet Music
+                    _source = Song.SourceType.SheetMusic;
                     break;
-                case 2:         //SD
-                    _source = Song.SourceType.SDCARD;
+                case 2:         //Tab
+                    _source = Song.SourceType.Tab;
                     break;
-                case 3:         //USB
-                    _source = Song.SourceType.USB;
+                case 3:         //Lyrics
+                    _source = Song.SourceType.Lyrics;
                     break;
-                case 4:         //Dropbox
-                    _source = Song.SourceType.DROPBOX;
+                case 4:         //Chords
+                    _source = Song.SourceType.Chords;
                     break;
-                case 5:         //Email
-                    _source = Song.SourceType.EMAIL;
+                case 5:         //Lead Sheet
+                    _source = Song.SourceType.LeadSheet;
                     break;
-                case 6:         //Box
-                    _source = Song.SourceType.BOX;
+                case 6:         //Charts
+                    _source = Song.SourceType.Charts;
                     break;
-                case 7:         //Sync
-                    _source = Song.SourceType.SYNC;
+                case 7:         //Other
+                    _source = Song.SourceType.Other;
                     break;
             }
             FilterList();
@@ -543,14 +543,11 @@ namespace MobileSheetsCompanion
 
                 if (_ldm.PopulateLibraryObjects(_dbFile, true))
                 {
+                    _offsets.AddRange(new int[_ldm.Songs.Count]);
                     // With song ids, a negative id ends the list even if the database lists more
                     // songs.
                     while (index < _ldm.Songs.Count && (!hasSongId || curSongId >= 0))
                     {
-                        // The offset is recorded after the key and id, so it points at the first
-                        // image length field.
-                        _offsets.Add(pos);
-
                         Song curSong = null;
                         if (hasSongId)
                         {
@@ -569,6 +566,9 @@ namespace MobileSheetsCompanion
                             Close();
                             return;
                         }
+                        // The offset is recorded after the key and id, so it points at the first
+                        // image length field.
+                        _offsets[_ldm.Songs.IndexOf(curSong)] = pos;
 
                         //Read the image and audio files
                         for (int x = 0, bound = curSong.Images.Count; x < bound; ++x)
