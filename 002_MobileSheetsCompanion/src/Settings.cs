@@ -16,6 +16,7 @@ namespace MobileSheetsCompanion
         public static int _maxBookmarksAllowed = 2;
         public static int _maxLinksAllowed = 2;
         public static bool _previewImages = true;
+        public static bool _ignoreArticles = true;
         public static IPEndPoint _manualTabletIP = new IPEndPoint( IPAddress.Parse( "192.168.0.1" ), 16569 );
         public static int _broadcastPort = 8888;
         /// <summary>
