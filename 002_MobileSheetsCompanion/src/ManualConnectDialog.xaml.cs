@@ -40,12 +40,12 @@ namespace MobileSheetsCompanion
 
         private void ipField2_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            ipField3.Focus();
+            if (e.Key == Key.OemPeriod) ipField3.Focus();
         }
 
         private void ipField3_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            ipField4.Focus();
+            if (e.Key == Key.OemPeriod) ipField4.Focus();
         }
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
