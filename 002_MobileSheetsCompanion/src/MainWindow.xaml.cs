@@ -207,6 +207,9 @@ public partial class MainWindow : Window
             CreatePreferences();
         }
 
+        updatesMenuItem.IsChecked = _updatesEnabled;
+        previewMenuItem.IsChecked = Settings._previewImages;
+
         PreferenceDocument doc = new PreferenceDocument("main");
         if(doc.Open(false)) {
             LibraryStorage.Settings._ignoreArticles = doc.GetBoolean("IgnoreArticles",true);
