@@ -76,7 +76,7 @@ namespace MobileSheetsCompanion
 
                 // Keep the open song in step with the rename so it does not keep pointing at the
                 // old genre name.
-                if (_curSong.Genre.Equals(_startingName))
+                if (_startingName.Equals(_curSong.Genre))
                 {
                     _curSong.Genre = tbName.Text;
                 }
