@@ -288,6 +288,19 @@ namespace MobileSheetsCompanion
                 // _copyLocation is 1-based: 1 is internal storage and 2 is removable storage. It
                 // is the combo box index plus one.
                 _handler.SendSongs(songs, _copyLocation);
+                // SendSongs sends on this thread, so the added songs' source files are on the
+                // tablet by now and can be deleted when the user asked for it.
+                if (_deleteOriginals)
+                {
+                    foreach (Song s in songs)
+                    {
+                        foreach (string file in s.LocalImages)
+                        {
+                            try { File.Delete(file); }
+                            catch (Exception) { }
+                        }
+                    }
+                }
                 // The success message is skipped once the import was cancelled, but the dialog is
                 // still closed.
                 if (!_cancel)
