@@ -274,7 +274,7 @@ namespace MobileSheetsCompanion
 
         public void EnableLogging(bool enable)
         {
-            _connector.EnableLogging = enable;
+            SocketConnector.EnableLogging = enable;
         }
     }
 }

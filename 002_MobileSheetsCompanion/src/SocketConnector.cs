@@ -99,7 +99,8 @@ namespace MobileSheetsCompanion
             set { _sending = value; }
         }
 
-        public bool EnableLogging { get; set; }
+        // Static, so the setting survives the new connector made on each Wi-Fi/USB switch.
+        public static bool EnableLogging { get; set; }
 
         /// <summary>
         /// The session's socket, for RestoreDialog, which writes on it between Lock and Unlock.
