@@ -33,6 +33,7 @@ namespace MobileSheetsCompanion
 		private ListSortDirection _lastDirection2 = ListSortDirection.Ascending;
 
 		private string _lastSortColumn = "Title";
+		private string _lastSortColumn2 = "Title";
 
 		//filter
 		private enum FilterColumn
@@ -130,12 +131,16 @@ namespace MobileSheetsCompanion
 					}
 				}
 
-				// The header text doubles as the property path for the sort. "Album/Book" is not a
-				// property name, so it is mapped to Book.
+				// The header text doubles as the property path for the sort. "Album/Book" and "Key"
+				// are not property names, so they are mapped to Book and SongKey.
 				string header = headerClicked.Column.Header as string;
 				if (header.Equals("Album/Book"))
 				{
 					header = "Book";
+				}
+				else if (header.Equals("Key"))
+				{
+					header = "SongKey";
 				}
 				Sort(header, direction);
 				_lastSortColumn = header;
@@ -896,7 +901,7 @@ namespace MobileSheetsCompanion
 			this.tbSongCount.Text = "# of Songs: " + _collectionSongs.Count;
 			// Add appends at the end of the list, so the current sort is applied again. If no
 			// header has been clicked yet, it sorts by Title.
-			Sort2(_lastHeaderClicked2 == null ? "Title" : _lastHeaderClicked2.Column.Header as string, _lastDirection2);
+			Sort2(_lastSortColumn2, _lastDirection2);
 
 			song.IsColColored = true;
 		}
@@ -930,7 +935,12 @@ namespace MobileSheetsCompanion
 				{
 					header = "Book";
 				}
+				else if (header.Equals("Key"))
+				{
+					header = "SongKey";
+				}
 				Sort2(header, direction);
+				_lastSortColumn2 = header;
 
 				if (direction == ListSortDirection.Ascending)
 				{
