@@ -36,6 +36,8 @@ namespace MobileSheetsCompanion
         private LibraryDataManager _ldm;
         private bool _cancel = false;
         private bool _deleteOriginals = false;
+        // Freehand files whose songs were added; their songs hold only the extracted pages.
+        private List<string> _importedFreehand = new List<string>();
         private int _totalSum;
         private int _titleType = 0;
         private string _sdPath = "";
@@ -292,13 +294,15 @@ namespace MobileSheetsCompanion
                 // tablet by now and can be deleted when the user asked for it.
                 if (_deleteOriginals)
                 {
+                    List<string> originals = new List<string>(_importedFreehand);
                     foreach (Song s in songs)
                     {
-                        foreach (string file in s.LocalImages)
-                        {
-                            try { File.Delete(file); }
-                            catch (Exception) { }
-                        }
+                        originals.AddRange(s.LocalImages);
+                    }
+                    foreach (string file in originals)
+                    {
+                        try { File.Delete(file); }
+                        catch (Exception) { }
                     }
                 }
                 // The success message is skipped once the import was cancelled, but the dialog is
@@ -484,6 +488,7 @@ namespace MobileSheetsCompanion
                             }
                             else
                             {
+                                _importedFreehand.Add(file);
                                 SetText("Adding Song #" + _totalSum + " - using " + fileName);
                             }
                         }
