@@ -47,7 +47,7 @@ namespace MobileSheetsCompanion
         private int _nextRequest = 0;
         private volatile bool _sending = false;
         private volatile bool _backupRunning = false;
-        private readonly object _logLock = new object();
+        private static readonly object _logLock = new object();
 
         public SocketConnector(ConnectionHandler handler, int broadcastPort, int sendPort, int recvPort)
         {
