@@ -290,11 +290,10 @@ namespace LibraryStorage
                         "CREATE TEMPORARY TABLE Songs_backup(Id INTEGER PRIMARY KEY,Title VARCHAR(255),Pages INTEGER,StartingPage INTEGER,IsPdf INTEGER,Artist VARCHAR(255),Book VARCHAR(255),Genre VARCHAR(255),SourceType INTEGER,Key INTEGER DEFAULT 0,Difficulty INTEGER DEFAULT 0,Custom VARCHAR(255) DEFAULT '',LastPage INTEGER,LastBookmark INTEGER,ScrollSpeed INTEGER,GlobalZoom FLOAT,OrientationLock INTEGER DEFAULT 0,Password VARCHAR(255) DEFAULT '')",
                         _conn);
                     sql.ExecuteNonQuery();
-                    // Key, Difficulty, Custom, OrientationLock and Password are not copied. Every
-                    // song comes out of this step with their defaults, which are 0 or an empty
-                    // string.
+                    // Difficulty, OrientationLock and Password are not copied. Every song comes out
+                    // of this step with their defaults, which are 0 or an empty string.
                     sql = new SQLiteCommand(
-                        "INSERT INTO Songs_backup(Id,Title,Pages,StartingPage,IsPdf,Artist,Book,Genre,SourceType,LastPage,LastBookmark,ScrollSpeed,GlobalZoom) SELECT Id,Title,Pages,StartingPage,IsPdf,Artist,Book,Genre,SourceType,LastPage,LastBookmark,ScrollSpeed,GlobalZoom FROM Songs",
+                        "INSERT INTO Songs_backup(Id,Title,Pages,StartingPage,IsPdf,Artist,Book,Genre,SourceType,Key,Custom,LastPage,LastBookmark,ScrollSpeed,GlobalZoom) SELECT Id,Title,Pages,StartingPage,IsPdf,Artist,Book,Genre,SourceType,Key,Custom,LastPage,LastBookmark,ScrollSpeed,GlobalZoom FROM Songs",
                         _conn);
                     sql.ExecuteNonQuery();
                     System.Threading.Thread.Sleep(100);
@@ -308,7 +307,7 @@ namespace LibraryStorage
                     // the old table, or the step throws and the whole version-5 transaction rolls
                     // back.
                     sql = new SQLiteCommand(
-                        "INSERT INTO Songs(Id,Title,Pages,StartingPage,IsPdf,Artist,Book,Genre,SourceType,LastPage,LastBookmark,ScrollSpeed,GlobalZoom) SELECT Id,Title,Pages,StartingPage,IsPdf,Artist,Book,Genre,SourceType,LastPage,LastBookmark,ScrollSpeed,GlobalZoom FROM Songs_backup",
+                        "INSERT INTO Songs(Id,Title,Pages,StartingPage,IsPdf,Artist,Book,Genre,SourceType,Key,Custom,LastPage,LastBookmark,ScrollSpeed,GlobalZoom) SELECT Id,Title,Pages,StartingPage,IsPdf,Artist,Book,Genre,SourceType,Key,Custom,LastPage,LastBookmark,ScrollSpeed,GlobalZoom FROM Songs_backup",
                         _conn);
                     sql.ExecuteNonQuery();
                     sql = new SQLiteCommand("DROP TABLE Songs_backup", _conn);
@@ -462,7 +461,7 @@ namespace LibraryStorage
                 try
                 {
                     SQLiteCommand cmd = new SQLiteCommand(
-                        "ALTER TABLE AnnotationsBase ADD COLUMN DrawMode INTEGER", _conn);
+                        "ALTER TABLE Annotations ADD COLUMN DrawMode INTEGER", _conn);
                     cmd.ExecuteNonQuery();
                 }
                 catch (Exception) { }
@@ -481,8 +480,6 @@ namespace LibraryStorage
                 catch (Exception) { }
             }
 
-            // Both ALTERs share one try block. If Zoom already exists on AnnotationsBase, the
-            // Links ALTER is never reached.
             if (oldVersion < 10)
             {
                 try //annotations are zoom based
@@ -490,7 +487,11 @@ namespace LibraryStorage
                     SQLiteCommand cmd = new SQLiteCommand(
                         "ALTER TABLE AnnotationsBase ADD COLUMN Zoom FLOAT DEFAULT 0", _conn);
                     cmd.ExecuteNonQuery();
-                    cmd = new SQLiteCommand(
+                }
+                catch (Exception) { }
+                try //links are zoom based
+                {
+                    SQLiteCommand cmd = new SQLiteCommand(
                         "ALTER TABLE Links ADD COLUMN Zoom FLOAT DEFAULT 0", _conn);
                     cmd.ExecuteNonQuery();
                 }

@@ -235,7 +235,7 @@ namespace LibraryStorage.Tests
             // A version-4 file keeps audio in Songs and has no Metronomes.Mode yet.
             Scalar("ALTER TABLE Songs ADD COLUMN AudioTitle VARCHAR(255)");
             Scalar("ALTER TABLE Songs ADD COLUMN AudioFile VARCHAR(255)");
-            Scalar("UPDATE Songs SET AudioTitle = 'Take', AudioFile = '/in/take.mp3' WHERE Title = 'Song 3'");
+            Scalar("UPDATE Songs SET AudioTitle = 'Take', AudioFile = '/in/take.mp3', Key = 3, Custom = 'c' WHERE Title = 'Song 3'");
             Scalar("DROP TABLE Metronomes");
             Scalar("CREATE TABLE Metronomes(Id INTEGER PRIMARY KEY,SongId INTEGER,Tempo INTEGER,Sig1 INTEGER,Sig2 INTEGER,Subdivision INTEGER,SoundFX INTEGER,AccentFirst INTEGER,Volume INTEGER)");
             Scalar("PRAGMA user_version = 4");
@@ -246,6 +246,28 @@ namespace LibraryStorage.Tests
             Assert.Equal(Enumerable.Range(0, 7), Scalars("SELECT SourceType FROM Songs ORDER BY Title").Select(int.Parse));
             Assert.Equal(new[] { "Take" }, reopened.Songs[3].AudioTitles);
             Assert.Equal(new[] { "/in/take.mp3" }, reopened.Songs[3].AudioFiles);
+            // The version-6 step renumbers the kept key for the flat/sharp system.
+            Assert.Equal((Song.Key)5, reopened.Songs[3].SongKey);
+            Assert.Equal("c", reopened.Songs[3].Custom);
+        }
+
+        // A version-7 library opened for a tablet before version 35: the old Annotations table
+        // gets DrawMode, and Links gets Zoom although AnnotationsBase already has it.
+        [Fact]
+        public void OlderUserVersionAddsColumnsToTheirOwnTables()
+        {
+            Open().CloseDatabase();
+            Scalar("CREATE TABLE Annotations(Id INTEGER PRIMARY KEY,SongId INTEGER,Page INTEGER)");
+            Scalar("DROP TABLE Links");
+            Scalar("CREATE TABLE Links(Id INTEGER PRIMARY KEY,SongId INTEGER,StartPointX FLOAT,StartPointY FLOAT,EndPointX FLOAT,EndPointY FLOAT,StartPage INTEGER,EndPage INTEGER)");
+            Scalar("PRAGMA user_version = 7");
+
+            LibraryDataManager older = new LibraryDataManager(34);
+            Assert.True(older.PopulateLibraryObjects(_file, true), older.LastError);
+            older.CloseDatabase();
+            Assert.Equal(1, Count("SELECT count(*) FROM pragma_table_info('Annotations') WHERE name = 'DrawMode'"));
+            Assert.Equal(0, Count("SELECT count(*) FROM pragma_table_info('AnnotationsBase') WHERE name = 'DrawMode'"));
+            Assert.Equal(new[] { "Zoom", "Version", "ZoomEnd" }, Scalars("SELECT name FROM pragma_table_info('Links') WHERE cid > 7"));
         }
     }
 }
