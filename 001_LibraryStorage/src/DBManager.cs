@@ -1139,9 +1139,10 @@ namespace LibraryStorage
                 {
                     genreObj = AddNewGenre(genre, song);
                 }
-                // A song without an artist, book or genre is removed again, so no partial record
-                // stays behind. Any error during removal is ignored, and null is returned.
-                if (song.Artist == null || song.Book == null || song.Genre == null)
+                // A song whose artist, book or genre record could not be made is removed again, so
+                // no partial record stays behind. Any error during removal is ignored, and null is
+                // returned.
+                if (artistObj == null || bookObj == null || genreObj == null)
                 {//Incomplete record, so we must delete it
                     try { RemoveSong(song); }catch(Exception){}
                     return null;
@@ -1191,7 +1192,7 @@ namespace LibraryStorage
                 Book book = new Book(dbId, title, song);
                 // The lookup is updated so the next song with the same title joins this book
                 // instead of creating another.
-                _bookLookup[title] = book;
+                if (_createDictionaries) _bookLookup[title] = book;
                 return book;
             }
             catch(Exception e)
@@ -1233,7 +1234,7 @@ namespace LibraryStorage
                 cmd.ExecuteNonQuery();
                 Artist newArtist = new Artist(dbId, artist, bookObj, song);
                 // A later song by the same artist is found through this entry.
-                _artistLookup[artist] = newArtist;
+                if (_createDictionaries) _artistLookup[artist] = newArtist;
                 return newArtist;
             }
             catch (Exception e)
@@ -1269,7 +1270,7 @@ namespace LibraryStorage
                 cmd.ExecuteNonQuery();
                 Genre newGenre = new Genre(dbId, genre, song);
                 // Genres are looked up by their Type text, the same key ReadGenres uses.
-                _genreLookup[genre] = newGenre;
+                if (_createDictionaries) _genreLookup[genre] = newGenre;
                 return newGenre;
             }
             catch (Exception e)
@@ -1956,8 +1957,7 @@ namespace LibraryStorage
                 {
                     bool exists = false;
                     // If none of the artist's songs remain in this book, the artist-book link is
-                    // dropped. This deletes every ArtistsBooks row for the book, not only this
-                    // artist's.
+                    // dropped.
                     foreach (Song artistSong in artist.Songs)
                     {
                         if (book.Songs.Contains(artistSong))
@@ -1969,9 +1969,10 @@ namespace LibraryStorage
                     if (!exists)
                     {
                         artist.Books.Remove(book);
-                        cmd = new SQLiteCommand("DELETE FROM ArtistsBooks WHERE BookId = @bookId",
+                        cmd = new SQLiteCommand("DELETE FROM ArtistsBooks WHERE BookId = @bookId AND ArtistId = @artistId",
                             _conn);
                         cmd.Parameters.AddWithValue("@bookId", book.Id);
+                        cmd.Parameters.AddWithValue("@artistId", artist.Id);
                         cmd.ExecuteNonQuery();
                     }
                 }

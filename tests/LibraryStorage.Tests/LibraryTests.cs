@@ -208,6 +208,38 @@ namespace LibraryStorage.Tests
             Assert.Equal(new[] { "Album" }, solo.Books.Select(b => b.Title));
         }
 
+        // Deleting one artist's last song in an album keeps the other artists' links to it.
+        [Fact]
+        public void RemoveSongKeepsOtherArtistsLinkToSharedBook()
+        {
+            LibraryDataManager ldm = Open();
+            Song gone = AddSong(ldm, "Gone", "Album", "Solo");
+            AddSong(ldm, "Kept", "Album", "Band");
+            ldm.RemoveSong(gone);
+            Assert.Equal(new[] { "Band" }, Scalars("SELECT Name FROM Artists WHERE Id IN (SELECT ArtistId FROM ArtistsBooks)"));
+            Assert.Equal(new[] { "Album" }, Open().FindArtist("Band").Books.Select(b => b.Title));
+        }
+
+        // DBManager's lookups are off by default: every song then gets a new book, artist and
+        // genre. A song whose genre record cannot be written is taken out again.
+        [Fact]
+        public void AddSongWithoutLookupsAndWithAFailedRecord()
+        {
+            Open().CloseDatabase();
+            LibraryDataManager ldm = new LibraryDataManager(TabletVersion);
+            Assert.True(ldm.PopulateLibraryObjects(_file, false), ldm.LastError);
+            AddSong(ldm, "One");
+            AddSong(ldm, "Two");
+            Assert.Equal(2, Count("SELECT count(*) FROM Books"));
+            Assert.Equal(2, Count("SELECT count(*) FROM ArtistsBooks"));
+
+            Scalar("DROP TABLE GenresSongs");
+            Assert.Null(ldm.AddSong("Three", "Album", "Artist", 1, 0, false, new List<string> { "/in/p.png" }, "Jazz", 0,
+                new List<string>(), new List<string>(), new List<float> { 100 }, 0, 0, "", 0, "", "", "", false, false));
+            Assert.Equal(0, Count("SELECT count(*) FROM Songs WHERE Title = 'Three'"));
+            ldm.CloseDatabase();
+        }
+
         // BatchImportDialog's duplicate check reads every stored image path.
         [Fact]
         public void GetAllFilesListsEveryImageInOrder()
