@@ -1324,6 +1324,7 @@ namespace LibraryStorage
                     {
                         images.Add(imageReader.GetString(0));
                     }
+                    imageReader.Close();
                     List<float> zooms = new List<float>();
                     cmd = new SQLiteCommand("SELECT Zoom FROM ZoomPerPage WHERE SongId = @songId ORDER BY Page",
                         _conn);
@@ -1333,6 +1334,7 @@ namespace LibraryStorage
                     {
                         zooms.Add(imageReader.GetFloat(0));
                     }
+                    imageReader.Close();
                     List<string> titles = new List<String>();
                     List<string> files = new List<String>();
                     cmd = new SQLiteCommand("SELECT Title,File FROM Audios WHERE SongId = @songId ORDER BY Id",
@@ -1344,6 +1346,7 @@ namespace LibraryStorage
                         titles.Add(imageReader.GetString(0));
                         files.Add(imageReader.GetString(1));
                     }
+                    imageReader.Close();
                     // The indexes follow the SELECT list above, not the table layout. A NULL in
                     // any string column, such as Custom or Password, makes GetString throw. That
                     // song is then skipped and only _lastError records it.
@@ -1560,6 +1563,7 @@ namespace LibraryStorage
                     {
                         songIds.Add(songReader.GetInt32(0));
                     }
+                    songReader.Close();
                     // Songs are resolved through songMapping, so ReadSongs must run first.
                     Book book = new Book(id, reader.GetString(1), songIds, songMapping);
                     books.Add(book);
@@ -1616,6 +1620,7 @@ namespace LibraryStorage
                     {
                         bookIds.Add(bookReader.GetInt32(0));
                     }
+                    bookReader.Close();
                     cmd = new SQLiteCommand("SELECT SongId FROM ArtistsSongs WHERE ArtistId = @artistId ORDER BY Id",
                         _conn);
                     cmd.Parameters.AddWithValue("@artistId", id);
@@ -1624,6 +1629,7 @@ namespace LibraryStorage
                     {
                         songIds.Add(bookReader.GetInt32(0));
                     }
+                    bookReader.Close();
                     // Books are resolved through bookMapping, so ReadBooks must run before this.
                     Artist artist = new Artist(id, reader.GetString(1), bookIds, songIds, bookMapping, songMapping);
                     artists.Add(artist);
@@ -1677,6 +1683,7 @@ namespace LibraryStorage
                     {
                         songIds.Add(songReader.GetInt32(0));
                     }
+                    songReader.Close();
                     String type = reader.GetString(1);
                     Genre genre = new Genre(id, type, songIds, songMapping);
                     genres.Add(genre);
@@ -1807,6 +1814,7 @@ namespace LibraryStorage
                     {
                         songIds.Add(songReader.GetInt32(0));
                     }
+                    songReader.Close();
                     Setlist setlist = new Setlist(id, reader.GetString(1), songIds,songMapping);
                     setlists.Add(setlist);
                     songIds.Clear();
@@ -1856,6 +1864,7 @@ namespace LibraryStorage
                     {
                         songIds.Add(songReader.GetInt32(0));
                     }
+                    songReader.Close();
                     Collection collection = new Collection(id, reader.GetString(1), songIds, songMapping);
                     collections.Add(collection);
                     songIds.Clear();
