@@ -51,11 +51,10 @@ namespace LibraryStorage
         public const int SONGS_SOURCETYPE_INDEX = 8;
         public const int SONGS_KEY_INDEX = 9;
         /// <summary>
-        /// Both this index and the key index above are 9, and no index here is 10. Reads by ordinal
-        /// depend on these exact values, so change them only together with the table layout and
-        /// every reader.
+        /// Reads by ordinal depend on these exact values, so change them only together with the
+        /// table layout and every reader.
         /// </summary>
-        public const int SONGS_DIFFICULTY_INDEX = 9;
+        public const int SONGS_DIFFICULTY_INDEX = 10;
         public const int SONGS_CUSTOM_INDEX = 11;
         public const int SONGS_LAST_PAGE_INDEX = 12;
         public const int SONGS_LAST_BOOKMARK_INDEX = 13;

@@ -101,6 +101,7 @@ namespace LibraryStorage.Tests
             Assert.Equal(Song.SourceType.Tab, sdBack.Source);
             Assert.Equal((Song.Key)3, sdBack.SongKey);
             Assert.Equal(2, sdBack.Difficulty);
+            Assert.Equal("Difficulty", Scalar("SELECT name FROM pragma_table_info('Songs') WHERE cid = @p0", TableDefinitions.SONGS_DIFFICULTY_INDEX));
             Assert.Equal("c", sdBack.Custom);
             Song deviceBack = reopened.SongMapping[device.Id];
             Assert.True(deviceBack.IsPdf);
