@@ -394,8 +394,9 @@ namespace LibraryStorage
 							FlushChanges();
 						
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _lastError = ex.ToString();
                 return null;
             }
 
@@ -429,8 +430,9 @@ namespace LibraryStorage
 							FlushChanges();
 						
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _lastError = ex.ToString();
                 return null;
             }
 
@@ -686,7 +688,7 @@ namespace LibraryStorage
 
                                 //Update our Genre lookup
                                 _genreLookup.Remove(oldName);
-                                _genreLookup.Add(newName, gen);
+                                _genreLookup[newName] = gen;
 
                                 // Only the first Genre whose Type matches is renamed.
                                 break;

@@ -85,6 +85,19 @@ namespace LibraryStorage.Tests
             Assert.Empty(Open().CustomGenres);
         }
 
+        // A custom genre renamed to the name of a genre that songs already have.
+        [Fact]
+        public void CustomGenreRenamedToAnExistingGenre()
+        {
+            LibraryDataManager ldm = Open();
+            AddSong(ldm, "Rock song");
+            Assert.True(ldm.AddCustomGenre("Blues", new ObservableCollection<CustomGenre>()), ldm.LastError);
+            Song song = AddSong(ldm, "Blues song", genre: "Blues");
+            Assert.True(ldm.UpdateCustomGenre("Blues", "Rock"), ldm.LastError);
+            Assert.Equal("Rock", song.Genre);
+            Assert.Equal(new[] { "Rock" }, Scalars("SELECT Name FROM CustomGenres"));
+        }
+
         // The recent list: an entry gets its row id, and moving it to the end renumbers it.
         [Fact]
         public void RecentEntriesGetIdsAndMoveToEnd()
