@@ -1888,9 +1888,9 @@ namespace Utility
                 _dllMutex.WaitOne();
                 // Tries an empty password first, then prompts the user.
                 docId = LoadPdf(file, true, ref needPw, "");
-                _dllMutex.ReleaseMutex();
             }
             catch (Exception) { }
+            _dllMutex.ReleaseMutex();
             if (docId == -1 && needPw != false)
             {
                 string str = "";
@@ -2360,9 +2360,9 @@ namespace Utility
             {
                 _dllMutex.WaitOne();
                 docId = LoadPdf(file, true, ref needPw, "");
-                _dllMutex.ReleaseMutex();
             }
             catch (Exception) { }
+            _dllMutex.ReleaseMutex();
             if (docId == -1 && needPw != false)
             {
                 string pass = "";
