@@ -371,21 +371,27 @@ namespace Utility
         /// </summary>
         protected void RenderThread()
         {
-            // Runs until StopRendering aborts the thread. Requests are handled one at a time in
-            // queue order.
+            // Runs until StopRendering or StartRender replaces _renderThread, and then ends at the
+            // top of the loop, holding no mutex. Requests are handled one at a time in queue order.
             RenderRequest song = null;
             byte[] bytes = null;
             IntPtr mem = IntPtr.Zero;
             int size = -1, width = 0, height = 0;
             Song curSong = null;
 
-            while (true)
+            while (_renderThread == Thread.CurrentThread)
             {
-                // Count is read without the lock. The dequeue itself is done under _renderMutex.
+                // Count is read without the lock. The dequeue itself is done under _renderMutex,
+                // after checking again that the queue was not cleared meanwhile.
                 if (_renderQueue.Count > 0)
                 {
                     //get object to render
                     _renderMutex.WaitOne();
+                    if (_renderQueue.Count == 0)
+                    {
+                        _renderMutex.ReleaseMutex();
+                        continue;
+                    }
                     song = _renderQueue[0];
                     _renderQueue.RemoveAt(0);
                     // songIndex must still be valid in _setList when the request is dequeued.
@@ -902,8 +908,10 @@ namespace Utility
             {
                 if (_renderThread != null)
                 {
-                    // Thread.Abort can stop the thread while it holds _dllMutex or _renderMutex.
-                    _renderThread.Abort();
+                    // The render thread ends once it is no longer _renderThread, so it never stops
+                    // while holding _dllMutex or _renderMutex. StartRender starts a new one.
+                    _renderThread = null;
+                    _renderEvent.Set();
                 }
             }
             catch (Exception) { }
