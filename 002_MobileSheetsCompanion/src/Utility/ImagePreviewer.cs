@@ -252,12 +252,15 @@ namespace Utility
                 total = _totalPages;
             }
 
+            _renderMutex.WaitOne();
             for (int i = 0; i < total; i++)
             {
                 // Zoom of 100 means unzoomed. Per-page zoom is only applied when _applyZoom is
                 // set.
                 _renderQueue.Add(new RenderRequest(docId, songIndex, i, _containerWidth, _containerHeight, _applyZoom ? _curSong.ZoomPerPage[i] : 100, null));
             }
+            _renderEvent.Set();
+            _renderMutex.ReleaseMutex();
 
             _curDocId = docId;
         }
@@ -976,7 +979,7 @@ namespace Utility
                     else
                     {
                         // For a PDF, the first three pages are queued by ReadPdf. The first page
-                        // only appears here if the background thread has already buffered it.
+                        // is shown by PrepareImage once the background thread has rendered it.
                         ReadPdf(str, song, 0);
                     }
                 }
@@ -986,8 +989,8 @@ namespace Utility
                 MessageBox.Show("Error initializing song", "Initialization Error", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
-            // An empty buffer at this point means the first page is not ready yet, and the error
-            // message is shown.
+            // For an image song, an empty buffer at this point means the first page could not be
+            // loaded, and the error message is shown.
             if (_bufferedImages.Count > 0)
             {
                 _curImage = _bufferedImages.First.Value.image;
@@ -999,7 +1002,7 @@ namespace Utility
 
                 AdjustZoomRect(_curSong.ZoomPerPage[0]);
             }
-            else
+            else if (!song.IsPdf)
             {
                 MessageBox.Show("Error loading images for song", "Error loading images", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
