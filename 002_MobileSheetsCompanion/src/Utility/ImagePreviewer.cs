@@ -316,15 +316,18 @@ namespace Utility
                 }
             }
 
+            if (docID == -1)
+            {
+                docId = -1;
+                return -1;
+            }
+
             // The newly opened document becomes the current one, replacing any earlier id held in
             // _curDocId.
             _curDocId = docID;
             _dllMutex.WaitOne();
             int ret = GetPdfPageCount(docID);
             _dllMutex.ReleaseMutex();
-            // Adds to the running total of the set list rather than replacing it, since this is
-            // called while pages are appended.
-            _totalPages += ret;
             docId = docID;
             return ret;
         }
@@ -789,7 +792,6 @@ namespace Utility
                 }
                 if (file != null)
                 {
-                    // ReadPdfBackground has already added the PDF's page count to _totalPages.
                     pages = ReadPdfBackground(file, song, imageIndex, out docId);
                     if (docId == -1)
                     {
@@ -802,7 +804,10 @@ namespace Utility
                     pages = 0;
                 }
             }
-            else if (isNew)
+
+            // Only new files add to the running total. The pages of a song already in the set
+            // list were counted by InitializeSetList.
+            if (isNew)
             {
                 _totalPages += pages;
             }
