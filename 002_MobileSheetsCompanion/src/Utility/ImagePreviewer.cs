@@ -1732,9 +1732,7 @@ namespace Utility
 
                     try
                     {
-                        // Height is passed in the width slot and width in the height slot here,
-                        // unlike every other RenderBitmap call in this class.
-                        RenderBitmap(docID, song.GetActualPage(pageNum), zoom, canvasHeight, canvasWidth, out size, out width, out height, out mem);
+                        RenderBitmap(docID, song.GetActualPage(pageNum), zoom, canvasWidth, canvasHeight, out size, out width, out height, out mem);
                     }
                     catch (AccessViolationException) { }
 
