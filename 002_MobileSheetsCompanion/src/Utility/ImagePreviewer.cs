@@ -2138,9 +2138,9 @@ namespace Utility
                 }
             }
             
-            if (song.Images.Count == 0)
+            if (docId != -1 || song.Images.Count == 1)
             {
-                //we just deleted the last image, reset all values.
+                //we are deleting the pdf or the last image, reset all values.
                 _curPageNum = 0;
                 _curPageTotalNum = 0;
                 _totalPages = 0;
