@@ -1586,11 +1586,11 @@ namespace Utility
                 int returnImageIndex = -1;
                 Song currSongObj = _setList[currIndex];
                 int currDocId = GetSong(currIndex, currSongObj.Pages - 1, out returnImageIndex, out currSongObj);
-                double lastZoom = _curSong.ZoomPerPage[returnImageIndex];
+                double lastZoom = currSongObj.ZoomPerPage[currSongObj.Pages - 1];
 
-                if (BufferContains(_curSongIndex, currSongObj.Pages - 1, lastZoom) == null)
+                if (BufferContains(currIndex, currSongObj.Pages - 1, lastZoom) == null)
                 {
-                    string str = GetImageString(_curSong, returnImageIndex);
+                    string str = GetImageString(currSongObj, returnImageIndex);
 
                     if (str != null)
                     {
@@ -1598,17 +1598,17 @@ namespace Utility
                     }
                 }
 
-                if (currSong == 2)
+                if (currSong == 2 && _curSongIndex > 1)
                 {
                     currIndex = _curSongIndex - 2;
                     returnImageIndex = -1;
-                    currSongObj = null;
-                    currDocId = GetSong(currIndex, 0, out returnImageIndex, out currSongObj);
-                    lastZoom = _curSong.ZoomPerPage[returnImageIndex];
+                    currSongObj = _setList[currIndex];
+                    currDocId = GetSong(currIndex, currSongObj.Pages - 1, out returnImageIndex, out currSongObj);
+                    lastZoom = currSongObj.ZoomPerPage[currSongObj.Pages - 1];
 
                     if (BufferContains(currIndex, currSongObj.Pages - 1, lastZoom) == null)
                     {
-                        string str = GetImageString(_curSong, returnImageIndex);
+                        string str = GetImageString(currSongObj, returnImageIndex);
 
                         if (str != null)
                         {
