@@ -1535,11 +1535,11 @@ namespace Utility
                     
                     if (nextSongObj != null)
                     {
-                        zoomPerPage = nextSongObj.ZoomPerPage[nextIndex];
+                        zoomPerPage = nextSongObj.ZoomPerPage[pageIndex];
                         if (BufferContains(index, pageIndex, zoomPerPage) == null)
                         {
 
-                            pdfString = GetImageString(nextSongObj, nextIndex);
+                            pdfString = GetImageString(nextSongObj, nextSongObj.GetImageIndex(pageIndex));
                             if (pdfString != null)
                             {
                                 _renderQueue.Add(new RenderRequest(nextDocId, index, pageIndex, _containerWidth, _containerHeight, zoomPerPage, pdfString));
