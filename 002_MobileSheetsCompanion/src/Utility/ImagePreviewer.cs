@@ -1351,20 +1351,20 @@ namespace Utility
         /// <param name="pageNum">page index</param>
         public void GotoPage(int songIndex, int pageNum, bool forceDraw)
         {
-            // A move of exactly one page goes through the normal next and previous paths, which
-            // also shift the buffer.
-            if (_curPageNum - pageNum == 1)
+            // A move of exactly one page within the current song goes through the normal next and
+            // previous paths, which also shift the buffer.
+            if (songIndex == _curSongIndex && _curPageNum - pageNum == 1)
             {
                 ViewPreviousPicture();
                 return;
             }
-            else if (_curPageNum - pageNum == -1)
+            else if (songIndex == _curSongIndex && _curPageNum - pageNum == -1)
             {
                 ViewNextPicture();
                 return;
             }
 
-            if (_curPageNum == pageNum && !forceDraw)
+            if (songIndex == _curSongIndex && _curPageNum == pageNum && !forceDraw)
             {
                 return;
             }
