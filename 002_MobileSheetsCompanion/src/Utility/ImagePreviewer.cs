@@ -1047,8 +1047,8 @@ namespace Utility
                 _curPageNum++;
             }
 
-            // The counter is capped at the current song's page count.
-            if (_curPageTotalNum < _curSong.Pages - 1)
+            // The counter runs across the whole set list and is capped at its page count.
+            if (_curPageTotalNum < _totalPages - 1)
             {
                 _curPageTotalNum++;
             }
