@@ -574,7 +574,7 @@ namespace Utility
             _renderMutex.ReleaseMutex();
 
             // Only the page being shown is put on screen. Other pages just wait in the buffer.
-            if (_curPageNum == pageNum)
+            if (_curPageNum == pageNum && _curSongIndex == songIndex)
             {
                 // PrepareImage can be reached from a background thread, so container changes are
                 // sent to the dispatcher in that case.
