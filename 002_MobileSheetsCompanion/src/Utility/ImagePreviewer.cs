@@ -252,12 +252,15 @@ namespace Utility
                 total = _totalPages;
             }
 
+            _renderMutex.WaitOne();
             for (int i = 0; i < total; i++)
             {
                 // Zoom of 100 means unzoomed. Per-page zoom is only applied when _applyZoom is
                 // set.
                 _renderQueue.Add(new RenderRequest(docId, songIndex, i, _containerWidth, _containerHeight, _applyZoom ? _curSong.ZoomPerPage[i] : 100, null));
             }
+            _renderEvent.Set();
+            _renderMutex.ReleaseMutex();
 
             _curDocId = docId;
         }
@@ -313,15 +316,18 @@ namespace Utility
                 }
             }
 
+            if (docID == -1)
+            {
+                docId = -1;
+                return -1;
+            }
+
             // The newly opened document becomes the current one, replacing any earlier id held in
             // _curDocId.
             _curDocId = docID;
             _dllMutex.WaitOne();
             int ret = GetPdfPageCount(docID);
             _dllMutex.ReleaseMutex();
-            // Adds to the running total of the set list rather than replacing it, since this is
-            // called while pages are appended.
-            _totalPages += ret;
             docId = docID;
             return ret;
         }
@@ -371,21 +377,27 @@ namespace Utility
         /// </summary>
         protected void RenderThread()
         {
-            // Runs until StopRendering aborts the thread. Requests are handled one at a time in
-            // queue order.
+            // Runs until StopRendering or StartRender replaces _renderThread, and then ends at the
+            // top of the loop, holding no mutex. Requests are handled one at a time in queue order.
             RenderRequest song = null;
             byte[] bytes = null;
             IntPtr mem = IntPtr.Zero;
             int size = -1, width = 0, height = 0;
             Song curSong = null;
 
-            while (true)
+            while (_renderThread == Thread.CurrentThread)
             {
-                // Count is read without the lock. The dequeue itself is done under _renderMutex.
+                // Count is read without the lock. The dequeue itself is done under _renderMutex,
+                // after checking again that the queue was not cleared meanwhile.
                 if (_renderQueue.Count > 0)
                 {
                     //get object to render
                     _renderMutex.WaitOne();
+                    if (_renderQueue.Count == 0)
+                    {
+                        _renderMutex.ReleaseMutex();
+                        continue;
+                    }
                     song = _renderQueue[0];
                     _renderQueue.RemoveAt(0);
                     // songIndex must still be valid in _setList when the request is dequeued.
@@ -562,7 +574,7 @@ namespace Utility
             _renderMutex.ReleaseMutex();
 
             // Only the page being shown is put on screen. Other pages just wait in the buffer.
-            if (_curPageNum == pageNum)
+            if (_curPageNum == pageNum && _curSongIndex == songIndex)
             {
                 // PrepareImage can be reached from a background thread, so container changes are
                 // sent to the dispatcher in that case.
@@ -780,7 +792,6 @@ namespace Utility
                 }
                 if (file != null)
                 {
-                    // ReadPdfBackground has already added the PDF's page count to _totalPages.
                     pages = ReadPdfBackground(file, song, imageIndex, out docId);
                     if (docId == -1)
                     {
@@ -793,7 +804,10 @@ namespace Utility
                     pages = 0;
                 }
             }
-            else if (isNew)
+
+            // Only new files add to the running total. The pages of a song already in the set
+            // list were counted by InitializeSetList.
+            if (isNew)
             {
                 _totalPages += pages;
             }
@@ -902,8 +916,10 @@ namespace Utility
             {
                 if (_renderThread != null)
                 {
-                    // Thread.Abort can stop the thread while it holds _dllMutex or _renderMutex.
-                    _renderThread.Abort();
+                    // The render thread ends once it is no longer _renderThread, so it never stops
+                    // while holding _dllMutex or _renderMutex. StartRender starts a new one.
+                    _renderThread = null;
+                    _renderEvent.Set();
                 }
             }
             catch (Exception) { }
@@ -968,7 +984,7 @@ namespace Utility
                     else
                     {
                         // For a PDF, the first three pages are queued by ReadPdf. The first page
-                        // only appears here if the background thread has already buffered it.
+                        // is shown by PrepareImage once the background thread has rendered it.
                         ReadPdf(str, song, 0);
                     }
                 }
@@ -978,8 +994,8 @@ namespace Utility
                 MessageBox.Show("Error initializing song", "Initialization Error", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
-            // An empty buffer at this point means the first page is not ready yet, and the error
-            // message is shown.
+            // For an image song, an empty buffer at this point means the first page could not be
+            // loaded, and the error message is shown.
             if (_bufferedImages.Count > 0)
             {
                 _curImage = _bufferedImages.First.Value.image;
@@ -991,7 +1007,7 @@ namespace Utility
 
                 AdjustZoomRect(_curSong.ZoomPerPage[0]);
             }
-            else
+            else if (!song.IsPdf)
             {
                 MessageBox.Show("Error loading images for song", "Error loading images", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
@@ -1031,8 +1047,8 @@ namespace Utility
                 _curPageNum++;
             }
 
-            // The counter is capped at the current song's page count.
-            if (_curPageTotalNum < _curSong.Pages - 1)
+            // The counter runs across the whole set list and is capped at its page count.
+            if (_curPageTotalNum < _totalPages - 1)
             {
                 _curPageTotalNum++;
             }
@@ -1335,20 +1351,20 @@ namespace Utility
         /// <param name="pageNum">page index</param>
         public void GotoPage(int songIndex, int pageNum, bool forceDraw)
         {
-            // A move of exactly one page goes through the normal next and previous paths, which
-            // also shift the buffer.
-            if (_curPageNum - pageNum == 1)
+            // A move of exactly one page within the current song goes through the normal next and
+            // previous paths, which also shift the buffer.
+            if (songIndex == _curSongIndex && _curPageNum - pageNum == 1)
             {
                 ViewPreviousPicture();
                 return;
             }
-            else if (_curPageNum - pageNum == -1)
+            else if (songIndex == _curSongIndex && _curPageNum - pageNum == -1)
             {
                 ViewNextPicture();
                 return;
             }
 
-            if (_curPageNum == pageNum && !forceDraw)
+            if (songIndex == _curSongIndex && _curPageNum == pageNum && !forceDraw)
             {
                 return;
             }
@@ -1519,11 +1535,11 @@ namespace Utility
                     
                     if (nextSongObj != null)
                     {
-                        zoomPerPage = nextSongObj.ZoomPerPage[nextIndex];
+                        zoomPerPage = nextSongObj.ZoomPerPage[pageIndex];
                         if (BufferContains(index, pageIndex, zoomPerPage) == null)
                         {
 
-                            pdfString = GetImageString(nextSongObj, nextIndex);
+                            pdfString = GetImageString(nextSongObj, nextSongObj.GetImageIndex(pageIndex));
                             if (pdfString != null)
                             {
                                 _renderQueue.Add(new RenderRequest(nextDocId, index, pageIndex, _containerWidth, _containerHeight, zoomPerPage, pdfString));
@@ -1570,11 +1586,11 @@ namespace Utility
                 int returnImageIndex = -1;
                 Song currSongObj = _setList[currIndex];
                 int currDocId = GetSong(currIndex, currSongObj.Pages - 1, out returnImageIndex, out currSongObj);
-                double lastZoom = _curSong.ZoomPerPage[returnImageIndex];
+                double lastZoom = currSongObj.ZoomPerPage[currSongObj.Pages - 1];
 
-                if (BufferContains(_curSongIndex, currSongObj.Pages - 1, lastZoom) == null)
+                if (BufferContains(currIndex, currSongObj.Pages - 1, lastZoom) == null)
                 {
-                    string str = GetImageString(_curSong, returnImageIndex);
+                    string str = GetImageString(currSongObj, returnImageIndex);
 
                     if (str != null)
                     {
@@ -1582,17 +1598,17 @@ namespace Utility
                     }
                 }
 
-                if (currSong == 2)
+                if (currSong == 2 && _curSongIndex > 1)
                 {
                     currIndex = _curSongIndex - 2;
                     returnImageIndex = -1;
-                    currSongObj = null;
-                    currDocId = GetSong(currIndex, 0, out returnImageIndex, out currSongObj);
-                    lastZoom = _curSong.ZoomPerPage[returnImageIndex];
+                    currSongObj = _setList[currIndex];
+                    currDocId = GetSong(currIndex, currSongObj.Pages - 1, out returnImageIndex, out currSongObj);
+                    lastZoom = currSongObj.ZoomPerPage[currSongObj.Pages - 1];
 
                     if (BufferContains(currIndex, currSongObj.Pages - 1, lastZoom) == null)
                     {
-                        string str = GetImageString(_curSong, returnImageIndex);
+                        string str = GetImageString(currSongObj, returnImageIndex);
 
                         if (str != null)
                         {
@@ -1716,9 +1732,7 @@ namespace Utility
 
                     try
                     {
-                        // Height is passed in the width slot and width in the height slot here,
-                        // unlike every other RenderBitmap call in this class.
-                        RenderBitmap(docID, song.GetActualPage(pageNum), zoom, canvasHeight, canvasWidth, out size, out width, out height, out mem);
+                        RenderBitmap(docID, song.GetActualPage(pageNum), zoom, canvasWidth, canvasHeight, out size, out width, out height, out mem);
                     }
                     catch (AccessViolationException) { }
 
@@ -1888,9 +1902,9 @@ namespace Utility
                 _dllMutex.WaitOne();
                 // Tries an empty password first, then prompts the user.
                 docId = LoadPdf(file, true, ref needPw, "");
-                _dllMutex.ReleaseMutex();
             }
             catch (Exception) { }
+            _dllMutex.ReleaseMutex();
             if (docId == -1 && needPw != false)
             {
                 string str = "";
@@ -2124,9 +2138,9 @@ namespace Utility
                 }
             }
             
-            if (song.Images.Count == 0)
+            if (docId != -1 || song.Images.Count == 1)
             {
-                //we just deleted the last image, reset all values.
+                //we are deleting the pdf or the last image, reset all values.
                 _curPageNum = 0;
                 _curPageTotalNum = 0;
                 _totalPages = 0;
@@ -2360,9 +2374,9 @@ namespace Utility
             {
                 _dllMutex.WaitOne();
                 docId = LoadPdf(file, true, ref needPw, "");
-                _dllMutex.ReleaseMutex();
             }
             catch (Exception) { }
+            _dllMutex.ReleaseMutex();
             if (docId == -1 && needPw != false)
             {
                 string pass = "";
