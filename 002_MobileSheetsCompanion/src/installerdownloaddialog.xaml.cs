@@ -46,7 +46,7 @@ namespace MobileSheetsCompanion
                 WebClient client = new WebClient();
                 client.DownloadFileCompleted += DownloadCompleted;
                 client.DownloadProgressChanged += ProgressChanged;
-                client.DownloadFileAsync(new Uri("http://downloads.example/mobilesheets/MobileSheetsCompanion.msi"), _dataFolder + "\\MobileSheetsCompanion.msi");
+                client.DownloadFileAsync(new Uri("https://downloads.example/mobilesheets/MobileSheetsCompanion.msi"), _dataFolder + "\\MobileSheetsCompanion.msi");
             }
             catch (Exception)
             {
