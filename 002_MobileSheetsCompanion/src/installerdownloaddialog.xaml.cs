@@ -46,6 +46,9 @@ namespace MobileSheetsCompanion
                 WebClient client = new WebClient();
                 client.DownloadFileCompleted += DownloadCompleted;
                 client.DownloadProgressChanged += ProgressChanged;
+                // Closing the window, by Cancel or its close button, stops the download, so the
+                // installer is not started afterwards.
+                Closed += (s, e) => { _cancelled = true; client.CancelAsync(); };
                 client.DownloadFileAsync(new Uri("https://downloads.example/mobilesheets/MobileSheetsCompanion.msi"), _dataFolder + "\\MobileSheetsCompanion.msi");
             }
             catch (Exception)
@@ -70,6 +73,7 @@ namespace MobileSheetsCompanion
 
         private void DownloadCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (!_cancelled)
             {
                 if (e.Error != null)
