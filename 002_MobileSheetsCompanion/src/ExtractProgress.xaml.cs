@@ -112,9 +112,10 @@ namespace MobileSheetsCompanion
                                     return;
                                 }
 
-                                FileStream output = new FileStream(songPath + "\\" + imName, FileMode.Create);
-                                output.Write(imBytes, 0, (int)iSize);
-                                output.Close();
+                                using (FileStream output = new FileStream(songPath + "\\" + imName, FileMode.Create))
+                                {
+                                    output.Write(imBytes, 0, (int)iSize);
+                                }
                                 if (_cancelExtract)
                                 {
                                     this.Dispatcher.Invoke(new Action(MyClose));
@@ -164,9 +165,10 @@ namespace MobileSheetsCompanion
                                         return;
                                     }
 
-                                    FileStream output = new FileStream(songPath + "\\" + audioName, FileMode.Create);
-                                    output.Write(afBytes, 0, (int)iSize);
-                                    output.Close();
+                                    using (FileStream output = new FileStream(songPath + "\\" + audioName, FileMode.Create))
+                                    {
+                                        output.Write(afBytes, 0, (int)iSize);
+                                    }
                                     if (_cancelExtract)
                                     {
                                         this.Dispatcher.Invoke(new Action(MyClose));
