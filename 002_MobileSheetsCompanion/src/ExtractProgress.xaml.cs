@@ -194,9 +194,10 @@ namespace MobileSheetsCompanion
             }
             catch (Exception e)
             {
-                // After this error message, execution falls through, so the success message below
-                // still appears.
+                // The success message below is not shown after this error message.
                 MessageBox.Show("The extraction has failed due to the following: " + e.ToString(), "Failed Extraction");
+                this.Dispatcher.Invoke(new Action(MyClose));
+                return;
             }
             MessageBox.Show("Song files successfully extracted to " + _outputDir, "Extraction Successful");
             this.Dispatcher.Invoke(new Action(MyClose));
