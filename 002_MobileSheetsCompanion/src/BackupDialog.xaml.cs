@@ -31,6 +31,9 @@ namespace MobileSheetsCompanion
         private Action<int> _progressDel;
         private Action<double> _progressDel2;
         private bool _isTransferInProgress = false;
+        // Held while a chunk is written on the connection thread and while the UI thread closes
+        // the writer, so a cancel never disposes it during a write.
+        private readonly object _writeLock = new object();
         FileStream _fs;
         BinaryWriter _bw;
         string _filePath;
@@ -142,15 +145,18 @@ namespace MobileSheetsCompanion
         /// </summary>
         public void OnBackupProgress(int kbRemaining, byte[] buf, int offset, int len)
         {
-            if (!_isTransferInProgress)
+            lock (_writeLock)
             {
-                return;
+                if (!_isTransferInProgress)
+                {
+                    return;
+                }
+                if (_showKb)
+                {
+                    pbTransfer.Dispatcher.BeginInvoke(_progressDel, kbRemaining);
+                }
+                _bw.Write(buf, offset, len);
             }
-            if (_showKb)
-            {
-                pbTransfer.Dispatcher.BeginInvoke(_progressDel, kbRemaining);
-            }
-            _bw.Write(buf, offset, len);
         }
 
         public void OnBackupProgress(double percent)
@@ -261,12 +267,15 @@ namespace MobileSheetsCompanion
                 if(MessageBox.Show("Are you sure you want to cancel the backup?", "Confirm Cancellation",
                     MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                 {
-                    _bw.Close();
-                    _fs.Close();
-                    _bw.Dispose();
-                    _fs.Dispose();
-                    _handler.CancelBackup();
-                    _isTransferInProgress = false;
+                    lock (_writeLock)
+                    {
+                        _bw.Close();
+                        _fs.Close();
+                        _bw.Dispose();
+                        _fs.Dispose();
+                        _handler.CancelBackup();
+                        _isTransferInProgress = false;
+                    }
                     btnStart.IsEnabled = true;
                     tbMessage.Text = "Backup cancelled.";
                     try
@@ -304,12 +313,15 @@ namespace MobileSheetsCompanion
                 if (MessageBox.Show("Are you sure you want to cancel the backup?", "Confirm Cancellation",
                     MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                 {
-                    _bw.Close();
-                    _fs.Close();
-                    _bw.Dispose();
-                    _fs.Dispose();
-                    _handler.CancelBackup();
-                    _isTransferInProgress = false;
+                    lock (_writeLock)
+                    {
+                        _bw.Close();
+                        _fs.Close();
+                        _bw.Dispose();
+                        _fs.Dispose();
+                        _handler.CancelBackup();
+                        _isTransferInProgress = false;
+                    }
                     btnStart.IsEnabled = true;
                     tbMessage.Text = "Backup cancelled.";
                     try
