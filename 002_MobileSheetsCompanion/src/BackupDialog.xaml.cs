@@ -174,15 +174,19 @@ namespace MobileSheetsCompanion
         }
 
         /// <summary>
-        /// Removes the partial backup file. The dialog result and Close are each guarded because
-        /// the window may already be closing.
+        /// Ends the transfer and removes the partial backup file. The dialog result and Close are
+        /// each guarded because the window may already be closing.
         /// </summary>
         public void BackupFailed()
         {
-            _bw.Close();
-            _fs.Close();
-            _bw.Dispose();
-            _fs.Dispose();
+            lock (_writeLock)
+            {
+                _isTransferInProgress = false;
+                _bw.Close();
+                _fs.Close();
+                _bw.Dispose();
+                _fs.Dispose();
+            }
             if (File.Exists(_filePath))
             {
                 try
