@@ -124,8 +124,7 @@ namespace MobileSheetsCompanion
             }
             // Below 5000 the remaining count is not shown. OnBackupProgress then skips its
             // per-chunk UI updates.
-            _showKb = totalBytes >= 5000;
-            tbBytes.Text = _showKb ? totalBytes.ToString() : "< 5MB";
+            tbBytes.Text = totalBytes >= 5000 ? totalBytes.ToString() : "< 5MB";
         }
 
         public void OnBackupNewFile(String path, String title, int totalBytes)
@@ -134,6 +133,8 @@ namespace MobileSheetsCompanion
             {
                 return;
             }
+            // Set on the connection thread, before the file's first chunks arrive there.
+            _showKb = totalBytes >= 5000;
             pbTransfer.Dispatcher.BeginInvoke(new Action(delegate() {
                 InternalOnBackupNewFile(path, title, totalBytes);
             }));
