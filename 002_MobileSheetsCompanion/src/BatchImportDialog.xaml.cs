@@ -745,12 +745,22 @@ namespace MobileSheetsCompanion
                 // is needed. Declining the prompt stops the loop, leaving docId negative.
                 while (docId < 0 && password != false)
                 {
-                    PasswordRequestDialog d = new PasswordRequestDialog(file, newPass);
-                    d.Owner = this;
-                    if (d.ShowDialog() == true)
+                    // This runs on the import thread, so the dialog is made, shown and read on the
+                    // UI thread.
+                    bool? result = this.Dispatcher.Invoke(() =>
                     {
-                        newPass = d.Password;
-                        savePass = d.SavePassword;
+                        PasswordRequestDialog d = new PasswordRequestDialog(file, newPass);
+                        d.Owner = this;
+                        bool? shown = d.ShowDialog();
+                        if (shown == true)
+                        {
+                            newPass = d.Password;
+                            savePass = d.SavePassword;
+                        }
+                        return shown;
+                    });
+                    if (result == true)
+                    {
                         docId = LoadPdf(file, true, ref password, newPass);
                         if (docId < 0)
                         {
