@@ -775,6 +775,9 @@ namespace MobileSheetsCompanion
                 if (docId >= 0)
                 {
                     int pageCount = GetPdfPageCount(docId);
+                    // The renderer document is only needed for the page count, so it is released
+                    // before the song is created, even if creating it fails.
+                    ClearDocument(docId);
                     List<string> files = new List<string>();
                     files.Add(file);
                     List<float> zooms = new List<float>();
@@ -787,12 +790,6 @@ namespace MobileSheetsCompanion
                     Song song = _ldm.AddSong(title, ovAlbum == null ? _album : ovAlbum, ovArtist == null ? _artist : ovArtist, pageCount, 0, true, files,
                         ovGenre == null ? _genre : ovGenre, _sourceType, new List<string>(), new List<string>(), zooms,
                         _key, 0, _custom, _copyLocation, _sdPath, _removablePath, savePass ? newPass : "", _createSubDirs, false);
-                    song.LocalImages[0] = file;
-                    _totalSum += 1;
-                    SetText("Adding Song #" + _totalSum + " - " + fileName);
-                    // The renderer document is only needed for the page count, so it is released
-                    // once the song is created.
-                    ClearDocument(docId);
                     if (song == null)
                     {
                         if (_showErrors)
@@ -812,6 +809,9 @@ namespace MobileSheetsCompanion
                     }
                     else
                     {
+                        song.LocalImages[0] = file;
+                        _totalSum += 1;
+                        SetText("Adding Song #" + _totalSum + " - " + fileName);
                         songs.Add(song);
                     }
                 }
