@@ -415,7 +415,7 @@ namespace MobileSheetsCompanion
                             firstPngFound = false;
                             // The counter goes up before addImages so the status text can show the
                             // song number. It is taken back when addImages returns false, which
-                            // happens when the group is skipped as a duplicate.
+                            // happens when the group is skipped as a duplicate or gets no song.
                             _totalSum += 1;
                             if (addImages(pngsInDir, ovArtist, ovAlbum, ovGenre, songs) == false)
                             {
@@ -914,7 +914,8 @@ namespace MobileSheetsCompanion
 
         /// <summary>
         /// Builds one song from a group of image pages, in list order. fileList must hold at least
-        /// one path. Returns false only when the group is skipped as a duplicate.
+        /// one path. Returns false when the group is skipped as a duplicate or its song cannot be
+        /// created.
         /// </summary>
         protected bool addImages(List<string> fileList, string ovArtist, string ovAlbum, string ovGenre, List<Song> songs)
         {
@@ -959,17 +960,17 @@ namespace MobileSheetsCompanion
                 ovGenre == null ? _genre : ovGenre, _sourceType, new List<string>(), new List<string>(), tempSong.ZoomPerPage,
                 _key, 0, _custom, _copyLocation, _sdPath, _removablePath, "", _createSubDirs, false);
 
-            // Each page's local image is set to the source file at the same index, which relies on
-            // LocalImages matching fileList in order.
-            for (int i = 0; i < h.LocalImages.Count; i++)
-            {
-                h.LocalImages[i] = fileList[i];
-            }
             if (h != null)
             {
+                // Each page's local image is set to the source file at the same index, which
+                // relies on LocalImages matching fileList in order.
+                for (int i = 0; i < h.LocalImages.Count; i++)
+                {
+                    h.LocalImages[i] = fileList[i];
+                }
                 songs.Add(h);
             }
-            return true;
+            return h != null;
         }
 
         /// <summary>
