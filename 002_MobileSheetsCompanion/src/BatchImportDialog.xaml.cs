@@ -360,7 +360,7 @@ namespace MobileSheetsCompanion
             {
                 if (_showErrors)
                 {
-                    MessageBoxResult mbr = MessageBox.Show("Skipping folder '" + currentDir + "' due to following error: " + e.ToString(), "Error reading folder", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    MessageBoxResult mbr = MessageBox.Show("Skipping folder '" + currentDir + "' due to following error: " + e.ToString() + "\r\nContinue showing errors?", "Error reading folder", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                     if (mbr == MessageBoxResult.No)
                     {
                         _showErrors = false;
@@ -467,7 +467,7 @@ namespace MobileSheetsCompanion
                         {
                             if (_showErrors)
                             {
-                                MessageBoxResult mbr = MessageBox.Show("Error extracting pngs from freehand file " + file + ".", "Error importing freehand file", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                                MessageBoxResult mbr = MessageBox.Show("Error extracting pngs from freehand file " + file + ".\r\nContinue showing errors?", "Error importing freehand file", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                                 if (mbr == MessageBoxResult.No)
                                 {
                                     _showErrors = false;
@@ -498,7 +498,7 @@ namespace MobileSheetsCompanion
                 {
                     if (_showErrors)
                     {
-                        MessageBoxResult mbr = MessageBox.Show("Error adding file " + file + " due to error: " + e.ToString(), "Error importing file", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                        MessageBoxResult mbr = MessageBox.Show("Error adding file " + file + " due to error: " + e.ToString() + "\r\nContinue showing errors?", "Error importing file", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                         if (mbr == MessageBoxResult.No)
                         {
                             _showErrors = false;
@@ -587,7 +587,7 @@ namespace MobileSheetsCompanion
                             {
                                 if (_showErrors)
                                 {
-                                    MessageBoxResult mbr = MessageBox.Show("Error adding songs from folder " + subDir + " due to error: " + ex.ToString(), "Error importing folder", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                                    MessageBoxResult mbr = MessageBox.Show("Error adding songs from folder " + subDir + " due to error: " + ex.ToString() + "\r\nContinue showing errors?", "Error importing folder", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                                     if (mbr == MessageBoxResult.No)
                                     {
                                         _showErrors = false;
@@ -605,7 +605,7 @@ namespace MobileSheetsCompanion
                     {
                         if (_showErrors)
                         {
-                            MessageBoxResult mbr = MessageBox.Show("Error adding songs from folder " + currentDir + " due to error: " + e.ToString(), "Error importing folder", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                            MessageBoxResult mbr = MessageBox.Show("Error adding songs from folder " + currentDir + " due to error: " + e.ToString() + "\r\nContinue showing errors?", "Error importing folder", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                             if (mbr == MessageBoxResult.No)
                             {
                                 _showErrors = false;
@@ -833,7 +833,7 @@ namespace MobileSheetsCompanion
             {
                 if (_showErrors)
                 {
-                    MessageBoxResult mbr = MessageBox.Show("Error adding file " + file + " due to error: " + e.ToString() + "\r\nContinue showing errors?", "Error importing file", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                    MessageBoxResult mbr = MessageBox.Show("Error adding file " + file + " due to error: " + e.ToString() + "\r\nContinue showing errors?", "Error importing file", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                     if (mbr == MessageBoxResult.No)
                     {
                         _showErrors = false;
