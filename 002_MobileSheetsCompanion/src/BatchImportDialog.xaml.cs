@@ -619,7 +619,13 @@ namespace MobileSheetsCompanion
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                if (_showErrors)
+                {
+                    MessageBox.Show("Error adding songs from folder " + currentDir + " due to error: " + e.ToString(), "Error importing folder", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                }
+            }
         }
 
         /// <summary>
