@@ -269,8 +269,10 @@ namespace MobileSheetsCompanion
             //Stop the backup if in progress
             if(_isTransferInProgress)
             {
+                // The backup may have finished, and the dialog closed, while the question was open;
+                // its file is then kept.
                 if(MessageBox.Show("Are you sure you want to cancel the backup?", "Confirm Cancellation",
-                    MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
+                    MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK && _isTransferInProgress)
                 {
                     lock (_writeLock)
                     {
