@@ -31,6 +31,9 @@ namespace MobileSheetsCompanion
         private Action<int> _progressDel;
         private Action<double> _progressDel2;
         private bool _isTransferInProgress = false;
+        // Held while a chunk is written on the connection thread and while the UI thread closes
+        // the writer, so a cancel never disposes it during a write.
+        private readonly object _writeLock = new object();
         FileStream _fs;
         BinaryWriter _bw;
         string _filePath;
@@ -121,8 +124,7 @@ namespace MobileSheetsCompanion
             }
             // Below 5000 the remaining count is not shown. OnBackupProgress then skips its
             // per-chunk UI updates.
-            _showKb = totalBytes >= 5000;
-            tbBytes.Text = _showKb ? totalBytes.ToString() : "< 5MB";
+            tbBytes.Text = totalBytes >= 5000 ? totalBytes.ToString() : "< 5MB";
         }
 
         public void OnBackupNewFile(String path, String title, int totalBytes)
@@ -131,6 +133,8 @@ namespace MobileSheetsCompanion
             {
                 return;
             }
+            // Set on the connection thread, before the file's first chunks arrive there.
+            _showKb = totalBytes >= 5000;
             pbTransfer.Dispatcher.BeginInvoke(new Action(delegate() {
                 InternalOnBackupNewFile(path, title, totalBytes);
             }));
@@ -142,15 +146,18 @@ namespace MobileSheetsCompanion
         /// </summary>
         public void OnBackupProgress(int kbRemaining, byte[] buf, int offset, int len)
         {
-            if (!_isTransferInProgress)
+            lock (_writeLock)
             {
-                return;
+                if (!_isTransferInProgress)
+                {
+                    return;
+                }
+                if (_showKb)
+                {
+                    pbTransfer.Dispatcher.BeginInvoke(_progressDel, kbRemaining);
+                }
+                _bw.Write(buf, offset, len);
             }
-            if (_showKb)
-            {
-                pbTransfer.Dispatcher.BeginInvoke(_progressDel, kbRemaining);
-            }
-            _bw.Write(buf, offset, len);
         }
 
         public void OnBackupProgress(double percent)
@@ -168,15 +175,19 @@ namespace MobileSheetsCompanion
         }
 
         /// <summary>
-        /// Removes the partial backup file. The dialog result and Close are each guarded because
-        /// the window may already be closing.
+        /// Ends the transfer and removes the partial backup file. The dialog result and Close are
+        /// each guarded because the window may already be closing.
         /// </summary>
         public void BackupFailed()
         {
-            _bw.Close();
-            _fs.Close();
-            _bw.Dispose();
-            _fs.Dispose();
+            lock (_writeLock)
+            {
+                _isTransferInProgress = false;
+                _bw.Close();
+                _fs.Close();
+                _bw.Dispose();
+                _fs.Dispose();
+            }
             if (File.Exists(_filePath))
             {
                 try
@@ -258,15 +269,20 @@ namespace MobileSheetsCompanion
             //Stop the backup if in progress
             if(_isTransferInProgress)
             {
+                // The backup may have finished, and the dialog closed, while the question was open;
+                // its file is then kept.
                 if(MessageBox.Show("Are you sure you want to cancel the backup?", "Confirm Cancellation",
-                    MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
+                    MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK && _isTransferInProgress)
                 {
-                    _bw.Close();
-                    _fs.Close();
-                    _bw.Dispose();
-                    _fs.Dispose();
-                    _handler.CancelBackup();
-                    _isTransferInProgress = false;
+                    lock (_writeLock)
+                    {
+                        _bw.Close();
+                        _fs.Close();
+                        _bw.Dispose();
+                        _fs.Dispose();
+                        _handler.CancelBackup();
+                        _isTransferInProgress = false;
+                    }
                     btnStart.IsEnabled = true;
                     tbMessage.Text = "Backup cancelled.";
                     try
@@ -304,12 +320,15 @@ namespace MobileSheetsCompanion
                 if (MessageBox.Show("Are you sure you want to cancel the backup?", "Confirm Cancellation",
                     MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                 {
-                    _bw.Close();
-                    _fs.Close();
-                    _bw.Dispose();
-                    _fs.Dispose();
-                    _handler.CancelBackup();
-                    _isTransferInProgress = false;
+                    lock (_writeLock)
+                    {
+                        _bw.Close();
+                        _fs.Close();
+                        _bw.Dispose();
+                        _fs.Dispose();
+                        _handler.CancelBackup();
+                        _isTransferInProgress = false;
+                    }
                     btnStart.IsEnabled = true;
                     tbMessage.Text = "Backup cancelled.";
                     try

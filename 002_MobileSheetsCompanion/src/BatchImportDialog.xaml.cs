@@ -360,7 +360,7 @@ namespace MobileSheetsCompanion
             {
                 if (_showErrors)
                 {
-                    MessageBoxResult mbr = MessageBox.Show("Skipping folder '" + currentDir + "' due to following error: " + e.ToString(), "Error reading folder", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    MessageBoxResult mbr = MessageBox.Show("Skipping folder '" + currentDir + "' due to following error: " + e.ToString() + "\r\nContinue showing errors?", "Error reading folder", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                     if (mbr == MessageBoxResult.No)
                     {
                         _showErrors = false;
@@ -415,7 +415,7 @@ namespace MobileSheetsCompanion
                             firstPngFound = false;
                             // The counter goes up before addImages so the status text can show the
                             // song number. It is taken back when addImages returns false, which
-                            // happens when the group is skipped as a duplicate.
+                            // happens when the group is skipped as a duplicate or gets no song.
                             _totalSum += 1;
                             if (addImages(pngsInDir, ovArtist, ovAlbum, ovGenre, songs) == false)
                             {
@@ -467,7 +467,7 @@ namespace MobileSheetsCompanion
                         {
                             if (_showErrors)
                             {
-                                MessageBoxResult mbr = MessageBox.Show("Error extracting pngs from freehand file " + file + ".", "Error importing freehand file", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                                MessageBoxResult mbr = MessageBox.Show("Error extracting pngs from freehand file " + file + ".\r\nContinue showing errors?", "Error importing freehand file", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                                 if (mbr == MessageBoxResult.No)
                                 {
                                     _showErrors = false;
@@ -498,7 +498,7 @@ namespace MobileSheetsCompanion
                 {
                     if (_showErrors)
                     {
-                        MessageBoxResult mbr = MessageBox.Show("Error adding file " + file + " due to error: " + e.ToString(), "Error importing file", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                        MessageBoxResult mbr = MessageBox.Show("Error adding file " + file + " due to error: " + e.ToString() + "\r\nContinue showing errors?", "Error importing file", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                         if (mbr == MessageBoxResult.No)
                         {
                             _showErrors = false;
@@ -587,7 +587,7 @@ namespace MobileSheetsCompanion
                             {
                                 if (_showErrors)
                                 {
-                                    MessageBoxResult mbr = MessageBox.Show("Error adding songs from folder " + subDir + " due to error: " + ex.ToString(), "Error importing folder", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                                    MessageBoxResult mbr = MessageBox.Show("Error adding songs from folder " + subDir + " due to error: " + ex.ToString() + "\r\nContinue showing errors?", "Error importing folder", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                                     if (mbr == MessageBoxResult.No)
                                     {
                                         _showErrors = false;
@@ -605,7 +605,7 @@ namespace MobileSheetsCompanion
                     {
                         if (_showErrors)
                         {
-                            MessageBoxResult mbr = MessageBox.Show("Error adding songs from folder " + currentDir + " due to error: " + e.ToString(), "Error importing folder", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                            MessageBoxResult mbr = MessageBox.Show("Error adding songs from folder " + currentDir + " due to error: " + e.ToString() + "\r\nContinue showing errors?", "Error importing folder", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                             if (mbr == MessageBoxResult.No)
                             {
                                 _showErrors = false;
@@ -619,7 +619,13 @@ namespace MobileSheetsCompanion
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception e)
+            {
+                if (_showErrors)
+                {
+                    MessageBox.Show("Error adding songs from folder " + currentDir + " due to error: " + e.ToString(), "Error importing folder", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                }
+            }
         }
 
         /// <summary>
@@ -745,12 +751,22 @@ namespace MobileSheetsCompanion
                 // is needed. Declining the prompt stops the loop, leaving docId negative.
                 while (docId < 0 && password != false)
                 {
-                    PasswordRequestDialog d = new PasswordRequestDialog(file, newPass);
-                    d.Owner = this;
-                    if (d.ShowDialog() == true)
+                    // This runs on the import thread, so the dialog is made, shown and read on the
+                    // UI thread.
+                    bool? result = this.Dispatcher.Invoke(() =>
                     {
-                        newPass = d.Password;
-                        savePass = d.SavePassword;
+                        PasswordRequestDialog d = new PasswordRequestDialog(file, newPass);
+                        d.Owner = this;
+                        bool? shown = d.ShowDialog();
+                        if (shown == true)
+                        {
+                            newPass = d.Password;
+                            savePass = d.SavePassword;
+                        }
+                        return shown;
+                    });
+                    if (result == true)
+                    {
                         docId = LoadPdf(file, true, ref password, newPass);
                         if (docId < 0)
                         {
@@ -765,6 +781,9 @@ namespace MobileSheetsCompanion
                 if (docId >= 0)
                 {
                     int pageCount = GetPdfPageCount(docId);
+                    // The renderer document is only needed for the page count, so it is released
+                    // before the song is created, even if creating it fails.
+                    ClearDocument(docId);
                     List<string> files = new List<string>();
                     files.Add(file);
                     List<float> zooms = new List<float>();
@@ -777,12 +796,6 @@ namespace MobileSheetsCompanion
                     Song song = _ldm.AddSong(title, ovAlbum == null ? _album : ovAlbum, ovArtist == null ? _artist : ovArtist, pageCount, 0, true, files,
                         ovGenre == null ? _genre : ovGenre, _sourceType, new List<string>(), new List<string>(), zooms,
                         _key, 0, _custom, _copyLocation, _sdPath, _removablePath, savePass ? newPass : "", _createSubDirs, false);
-                    song.LocalImages[0] = file;
-                    _totalSum += 1;
-                    SetText("Adding Song #" + _totalSum + " - " + fileName);
-                    // The renderer document is only needed for the page count, so it is released
-                    // once the song is created.
-                    ClearDocument(docId);
                     if (song == null)
                     {
                         if (_showErrors)
@@ -802,6 +815,9 @@ namespace MobileSheetsCompanion
                     }
                     else
                     {
+                        song.LocalImages[0] = file;
+                        _totalSum += 1;
+                        SetText("Adding Song #" + _totalSum + " - " + fileName);
                         songs.Add(song);
                     }
                 }
@@ -823,7 +839,7 @@ namespace MobileSheetsCompanion
             {
                 if (_showErrors)
                 {
-                    MessageBoxResult mbr = MessageBox.Show("Error adding file " + file + " due to error: " + e.ToString() + "\r\nContinue showing errors?", "Error importing file", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
+                    MessageBoxResult mbr = MessageBox.Show("Error adding file " + file + " due to error: " + e.ToString() + "\r\nContinue showing errors?", "Error importing file", MessageBoxButton.YesNoCancel, MessageBoxImage.Exclamation);
                     if (mbr == MessageBoxResult.No)
                     {
                         _showErrors = false;
@@ -904,7 +920,8 @@ namespace MobileSheetsCompanion
 
         /// <summary>
         /// Builds one song from a group of image pages, in list order. fileList must hold at least
-        /// one path. Returns false only when the group is skipped as a duplicate.
+        /// one path. Returns false when the group is skipped as a duplicate or its song cannot be
+        /// created.
         /// </summary>
         protected bool addImages(List<string> fileList, string ovArtist, string ovAlbum, string ovGenre, List<Song> songs)
         {
@@ -949,17 +966,17 @@ namespace MobileSheetsCompanion
                 ovGenre == null ? _genre : ovGenre, _sourceType, new List<string>(), new List<string>(), tempSong.ZoomPerPage,
                 _key, 0, _custom, _copyLocation, _sdPath, _removablePath, "", _createSubDirs, false);
 
-            // Each page's local image is set to the source file at the same index, which relies on
-            // LocalImages matching fileList in order.
-            for (int i = 0; i < h.LocalImages.Count; i++)
-            {
-                h.LocalImages[i] = fileList[i];
-            }
             if (h != null)
             {
+                // Each page's local image is set to the source file at the same index, which
+                // relies on LocalImages matching fileList in order.
+                for (int i = 0; i < h.LocalImages.Count; i++)
+                {
+                    h.LocalImages[i] = fileList[i];
+                }
                 songs.Add(h);
             }
-            return true;
+            return h != null;
         }
 
         /// <summary>

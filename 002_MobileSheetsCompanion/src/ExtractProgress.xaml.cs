@@ -112,9 +112,10 @@ namespace MobileSheetsCompanion
                                     return;
                                 }
 
-                                FileStream output = new FileStream(songPath + "\\" + imName, FileMode.Create);
-                                output.Write(imBytes, 0, (int)iSize);
-                                output.Close();
+                                using (FileStream output = new FileStream(songPath + "\\" + imName, FileMode.Create))
+                                {
+                                    output.Write(imBytes, 0, (int)iSize);
+                                }
                                 if (_cancelExtract)
                                 {
                                     this.Dispatcher.Invoke(new Action(MyClose));
@@ -164,9 +165,10 @@ namespace MobileSheetsCompanion
                                         return;
                                     }
 
-                                    FileStream output = new FileStream(songPath + "\\" + audioName, FileMode.Create);
-                                    output.Write(afBytes, 0, (int)iSize);
-                                    output.Close();
+                                    using (FileStream output = new FileStream(songPath + "\\" + audioName, FileMode.Create))
+                                    {
+                                        output.Write(afBytes, 0, (int)iSize);
+                                    }
                                     if (_cancelExtract)
                                     {
                                         this.Dispatcher.Invoke(new Action(MyClose));
@@ -192,9 +194,10 @@ namespace MobileSheetsCompanion
             }
             catch (Exception e)
             {
-                // After this error message, execution falls through, so the success message below
-                // still appears.
+                // The success message below is not shown after this error message.
                 MessageBox.Show("The extraction has failed due to the following: " + e.ToString(), "Failed Extraction");
+                this.Dispatcher.Invoke(new Action(MyClose));
+                return;
             }
             MessageBox.Show("Song files successfully extracted to " + _outputDir, "Extraction Successful");
             this.Dispatcher.Invoke(new Action(MyClose));
