@@ -17,8 +17,8 @@ namespace MobileSheetsCompanion
         private Song _song;
         private DispatcherTimer _timer;
         /// <summary>
-        /// Set just before the code moves the slider itself, so the next ValueChanged is not taken
-        /// as a user seek.
+        /// Set just before the code moves the slider itself, so the ValueChanged that raises is not
+        /// taken as a user seek, and cleared just after in case the value did not change.
         /// </summary>
         private bool _tickEvent;
 
@@ -40,6 +40,7 @@ namespace MobileSheetsCompanion
                 // Whole minutes plus zero-padded seconds, e.g. 125 s shows as "2:05".
                 timeText.Text = musicPlayer.Position.Minutes.ToString() + ":" + musicPlayer.Position.Seconds.ToString( "00" );
             }
+            _tickEvent = false;
         }
 
         public void PlaySong( Song song )
@@ -54,7 +55,7 @@ namespace MobileSheetsCompanion
             }
             catch ( Exception )
             {
-                MessageBox.Show( "Unable to load song: " + song.AudioFiles[0], "Error Loading Song", MessageBoxButton.OK, MessageBoxImage.Error );
+                MessageBox.Show( "Unable to load song: " + ( song.AudioFiles.Count > 0 ? song.AudioFiles[0] : song.Title ), "Error Loading Song", MessageBoxButton.OK, MessageBoxImage.Error );
             }
         }
 
@@ -99,6 +100,7 @@ namespace MobileSheetsCompanion
             // Suppresses the seek that setting the slider to zero would otherwise trigger.
             _tickEvent = true;
             durationSlider.Value = 0;
+            _tickEvent = false;
             timeText.Text = "0:00";
 
             pauseImage.Visibility = Visibility.Hidden;
@@ -122,10 +124,13 @@ namespace MobileSheetsCompanion
 
         private void musicPlayer_MediaEnded( object sender, RoutedEventArgs e )
         {
+            // back to the start, so the next press of play replays the song
+            musicPlayer.Stop();
             playButton.Content = playImage;
 
             _tickEvent = true;
             durationSlider.Value = 0;
+            _tickEvent = false;
             timeText.Text = "0:00";
 
             pauseImage.Visibility = Visibility.Hidden;
@@ -133,10 +138,12 @@ namespace MobileSheetsCompanion
         }
 
         /// <summary>
-        /// Runs once per opened source; each open starts a new timer.
+        /// Runs once per opened source; each open replaces the previous timer.
         /// </summary>
         private void musicPlayer_MediaOpened( object sender, RoutedEventArgs e )
         {
+            if ( _timer != null )
+                _timer.Stop();
             // since we don't get a timer tick event on the MediaElement, make our own that ticks every 100 milliseconds
             _timer = new DispatcherTimer( new TimeSpan( 0, 0, 0, 0, 100 ),
                 DispatcherPriority.Normal, CurrentTimeInvalidated, Dispatcher.CurrentDispatcher );
@@ -149,6 +156,14 @@ namespace MobileSheetsCompanion
             bookText.Text = _song.Book;
 
             durationSlider.Maximum = musicPlayer.NaturalDuration.TimeSpan.TotalMilliseconds;
+        }
+
+        protected override void OnClosed( EventArgs e )
+        {
+            // a running timer would keep ticking, and keep this window alive, after it is closed
+            if ( _timer != null )
+                _timer.Stop();
+            base.OnClosed( e );
         }
     }
 }
