@@ -324,7 +324,7 @@ public partial class MainWindow : Window
             obj = VisualTreeHelper.GetParent(obj);
         }
 
-        songListView.SelectedItem = obj;
+        songListView.SelectedItem = obj != null ? ((ListViewItem)obj).Content : null;
 
         editSongMenuItem.IsEnabled = obj != null;
         copySongMenuItem.IsEnabled = obj != null;
