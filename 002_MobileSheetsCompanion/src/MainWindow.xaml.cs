@@ -794,8 +794,10 @@ public partial class MainWindow : Window
         else {
             string searchStr = searchText.Text.ToLower();
             _displayList.Clear();
-            // go through all the songs, check fields
+            // go through all the songs of the chosen source, check fields
             foreach(Song song in _ldm.Songs) {
+                if(!_showAll && song.Source != _source)
+                    continue;
                 if(_filter == FilterColumn.All || _filter == FilterColumn.Title) {
                     if(song.Title.ToLower().Contains(searchStr)) {
                         _displayList.Add(song);
