@@ -1057,7 +1057,7 @@ public partial class MainWindow : Window
     }
 
     public void AddTask(TaskProgress task) {
-        if(_taskList.Count > 0) {
+        if(CurrentTask != null) {
             _taskList.Enqueue(task);
             return;
         }
