@@ -1313,6 +1313,8 @@ public partial class MainWindow : Window
     }
 
     private void batchImportMenuItem_Click(object sender, RoutedEventArgs e) {
+        // the import appends its songs to the library's list
+        int oldCount = _ldm.Songs.Count;
         new BatchImportDialog((int)_prefs._defaultSource,
 	    		      _prefs._defaultArtist,
 			      _prefs._defaultAlbum,
@@ -1321,7 +1323,6 @@ public partial class MainWindow : Window
 			      _prefs._defaultCustom,
 			      _ldm,
 			      _connectionHandler) { Owner = this }.ShowDialog();
-        int oldCount = _displayList.Count;
 
         CopyList();
         songListView.ItemsSource = _displayList;
@@ -1331,9 +1332,9 @@ public partial class MainWindow : Window
 	    lbSongCount.Content = _displayList.Count.ToString();
 
 	// add the new ones to the setlist and collections
-	for(int i=oldCount;i < _displayList.Count;i++) {
-	    setlistControl.AddNewSong(_displayList[i]);
-	    collectionControl.AddNewSong(_displayList[i]);
+	for(int i=oldCount;i < _ldm.Songs.Count;i++) {
+	    setlistControl.AddNewSong(_ldm.Songs[i]);
+	    collectionControl.AddNewSong(_ldm.Songs[i]);
 	}
     }
 
