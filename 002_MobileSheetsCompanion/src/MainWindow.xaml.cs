@@ -1212,7 +1212,7 @@ public partial class MainWindow : Window
     public void DisplayNewVersionMessage(int ver) {
         try {
             int newFix = ver % 100;           
-            int newMinor = (ver - newFix) % 1000 / 100;
+            int newMinor = (ver - newFix) % 10000 / 100;
             int newMajor = ver / 10000;
 
             string verText = "v" + newMajor + "." + newMinor + "." + newFix;
