@@ -1160,8 +1160,10 @@ public partial class MainWindow : Window
         int newVer = CheckForNewVersion();
         if(newVer >= 0)
             DisplayNewVersionMessage(newVer);
-        else
+        else if(newVer == -1)
             MessageBox.Show("MobileSheets Companion is up-to-date. No updates are available.");
+        else
+            MessageBox.Show("Unable to check for updates. Please check your internet connection and try again.");
     }
 
     public void CheckForUpdates() {
@@ -1194,6 +1196,8 @@ public partial class MainWindow : Window
             }
         }
         catch(Exception) {
+            // the check itself failed, which is not the same as no newer version
+            return -2;
         }
 
         return -1;
