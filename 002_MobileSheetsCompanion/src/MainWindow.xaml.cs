@@ -102,7 +102,11 @@ public partial class MainWindow : Window
 
             CheckForBackupDatabase();
         }
-        catch(Exception) {
+        catch(Exception ex) {
+            MessageBox.Show("Error initializing: " + ex.ToString());
+            // the window needs its connection handler even when the preferences could not be read
+            if(_connectionHandler == null)
+                CreateConnectionHandler();
         }
     }
 
