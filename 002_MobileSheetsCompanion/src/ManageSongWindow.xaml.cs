@@ -196,8 +196,7 @@ namespace MobileSheetsCompanion
                 if (char.IsUpper(ch))
                 {
                     // prevUpper is true only for the first character, so no space is placed before
-                    // a leading capital. prevWasUpper is never reset, so after the first capital
-                    // no further spaces are inserted before capitals.
+                    // a leading capital. prevWasUpper keeps a run of capitals together, e.g. "ABC".
                     if (!prevUpper && !lastWasSpace && !prevWasUpper)
                         newName += " ";
                     prevWasUpper = true;
@@ -224,6 +223,7 @@ namespace MobileSheetsCompanion
                 else
                 {
                     lastWasSpace = false;
+                    prevWasUpper = false;
                     newName += ch;
                 }
 
