@@ -453,7 +453,7 @@ namespace MobileSheetsCompanion
                 if (!_handler.SendTracks(_curAudioFiles, _localTracks, _trackStorage, createSubDirs, folderPath, this))
                 {
                     MessageBox.Show("An error was encountered while adding or modifying song. Verify that the connection is still valid to the wireless network.", "Error Adding or Modifing Song", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                    Show();
+                    Dispatcher.Invoke(new Action(Show));
                     return;
                 }
 
