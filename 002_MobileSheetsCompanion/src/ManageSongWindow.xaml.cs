@@ -570,7 +570,7 @@ namespace MobileSheetsCompanion
                         bool isInArtistSong = false;
                         foreach (var s in oldArtist.Songs)
                         {
-                            if (oldBook.Songs.Contains(s))
+                            if (s != _originalSong && oldBook.Songs.Contains(s))
                             {
                                 isInArtistSong = true;
                                 break;
