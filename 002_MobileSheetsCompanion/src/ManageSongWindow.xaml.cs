@@ -579,8 +579,8 @@ namespace MobileSheetsCompanion
                         if (!isInArtistSong)
                         {
                             oldArtist.Books.Remove(oldBook);
-                            _ldm.SendSQLCommand("DELETE FROM ArtistsBooks WHERE BookId = @bookId",
-                                new[] { "@bookId" }, oldBook.Id);
+                            _ldm.SendSQLCommand("DELETE FROM ArtistsBooks WHERE BookId = @bookId AND ArtistId = @artistId",
+                                new[] { "@bookId", "@artistId" }, oldBook.Id, oldArtist.Id);
                         }
                     }
 
