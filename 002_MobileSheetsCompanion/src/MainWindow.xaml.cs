@@ -952,6 +952,8 @@ public partial class MainWindow : Window
                 catch(Exception) {
                     MessageBox.Show("The database restore has failed","Failed to restore",MessageBoxButton.OK,MessageBoxImage.Warning);
                 }
+                // the backup is restored on the first connection only
+                _restoreDatabase = false;
 	    }
 
 	    // populate the list
