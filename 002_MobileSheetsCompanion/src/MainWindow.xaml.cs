@@ -102,7 +102,11 @@ public partial class MainWindow : Window
 
             CheckForBackupDatabase();
         }
-        catch(Exception) {
+        catch(Exception ex) {
+            MessageBox.Show("Error initializing: " + ex.ToString());
+            // the window needs its connection handler even when the preferences could not be read
+            if(_connectionHandler == null)
+                CreateConnectionHandler();
         }
     }
 
@@ -324,7 +328,7 @@ public partial class MainWindow : Window
             obj = VisualTreeHelper.GetParent(obj);
         }
 
-        songListView.SelectedItem = obj;
+        songListView.SelectedItem = obj != null ? ((ListViewItem)obj).Content : null;
 
         editSongMenuItem.IsEnabled = obj != null;
         copySongMenuItem.IsEnabled = obj != null;
@@ -794,8 +798,10 @@ public partial class MainWindow : Window
         else {
             string searchStr = searchText.Text.ToLower();
             _displayList.Clear();
-            // go through all the songs, check fields
+            // go through all the songs of the chosen source, check fields
             foreach(Song song in _ldm.Songs) {
+                if(!_showAll && song.Source != _source)
+                    continue;
                 if(_filter == FilterColumn.All || _filter == FilterColumn.Title) {
                     if(song.Title.ToLower().Contains(searchStr)) {
                         _displayList.Add(song);
@@ -946,6 +952,8 @@ public partial class MainWindow : Window
                 catch(Exception) {
                     MessageBox.Show("The database restore has failed","Failed to restore",MessageBoxButton.OK,MessageBoxImage.Warning);
                 }
+                // the backup is restored on the first connection only
+                _restoreDatabase = false;
 	    }
 
 	    // populate the list
@@ -1055,7 +1063,7 @@ public partial class MainWindow : Window
     }
 
     public void AddTask(TaskProgress task) {
-        if(_taskList.Count > 0) {
+        if(CurrentTask != null) {
             _taskList.Enqueue(task);
             return;
         }
@@ -1158,8 +1166,10 @@ public partial class MainWindow : Window
         int newVer = CheckForNewVersion();
         if(newVer >= 0)
             DisplayNewVersionMessage(newVer);
-        else
+        else if(newVer == -1)
             MessageBox.Show("MobileSheets Companion is up-to-date. No updates are available.");
+        else
+            MessageBox.Show("Unable to check for updates. Please check your internet connection and try again.");
     }
 
     public void CheckForUpdates() {
@@ -1192,6 +1202,8 @@ public partial class MainWindow : Window
             }
         }
         catch(Exception) {
+            // the check itself failed, which is not the same as no newer version
+            return -2;
         }
 
         return -1;
@@ -1210,7 +1222,7 @@ public partial class MainWindow : Window
     public void DisplayNewVersionMessage(int ver) {
         try {
             int newFix = ver % 100;           
-            int newMinor = (ver - newFix) % 1000 / 100;
+            int newMinor = (ver - newFix) % 10000 / 100;
             int newMajor = ver / 10000;
 
             string verText = "v" + newMajor + "." + newMinor + "." + newFix;
@@ -1311,6 +1323,8 @@ public partial class MainWindow : Window
     }
 
     private void batchImportMenuItem_Click(object sender, RoutedEventArgs e) {
+        // the import appends its songs to the library's list
+        int oldCount = _ldm.Songs.Count;
         new BatchImportDialog((int)_prefs._defaultSource,
 	    		      _prefs._defaultArtist,
 			      _prefs._defaultAlbum,
@@ -1319,7 +1333,6 @@ public partial class MainWindow : Window
 			      _prefs._defaultCustom,
 			      _ldm,
 			      _connectionHandler) { Owner = this }.ShowDialog();
-        int oldCount = _displayList.Count;
 
         CopyList();
         songListView.ItemsSource = _displayList;
@@ -1329,9 +1342,9 @@ public partial class MainWindow : Window
 	    lbSongCount.Content = _displayList.Count.ToString();
 
 	// add the new ones to the setlist and collections
-	for(int i=oldCount;i < _displayList.Count;i++) {
-	    setlistControl.AddNewSong(_displayList[i]);
-	    collectionControl.AddNewSong(_displayList[i]);
+	for(int i=oldCount;i < _ldm.Songs.Count;i++) {
+	    setlistControl.AddNewSong(_ldm.Songs[i]);
+	    collectionControl.AddNewSong(_ldm.Songs[i]);
 	}
     }
 

@@ -196,8 +196,7 @@ namespace MobileSheetsCompanion
                 if (char.IsUpper(ch))
                 {
                     // prevUpper is true only for the first character, so no space is placed before
-                    // a leading capital. prevWasUpper is never reset, so after the first capital
-                    // no further spaces are inserted before capitals.
+                    // a leading capital. prevWasUpper keeps a run of capitals together, e.g. "ABC".
                     if (!prevUpper && !lastWasSpace && !prevWasUpper)
                         newName += " ";
                     prevWasUpper = true;
@@ -224,6 +223,7 @@ namespace MobileSheetsCompanion
                 else
                 {
                     lastWasSpace = false;
+                    prevWasUpper = false;
                     newName += ch;
                 }
 
@@ -453,7 +453,7 @@ namespace MobileSheetsCompanion
                 if (!_handler.SendTracks(_curAudioFiles, _localTracks, _trackStorage, createSubDirs, folderPath, this))
                 {
                     MessageBox.Show("An error was encountered while adding or modifying song. Verify that the connection is still valid to the wireless network.", "Error Adding or Modifing Song", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                    Show();
+                    Dispatcher.Invoke(new Action(Show));
                     return;
                 }
 
@@ -570,7 +570,7 @@ namespace MobileSheetsCompanion
                         bool isInArtistSong = false;
                         foreach (var s in oldArtist.Songs)
                         {
-                            if (oldBook.Songs.Contains(s))
+                            if (s != _originalSong && oldBook.Songs.Contains(s))
                             {
                                 isInArtistSong = true;
                                 break;
@@ -579,8 +579,8 @@ namespace MobileSheetsCompanion
                         if (!isInArtistSong)
                         {
                             oldArtist.Books.Remove(oldBook);
-                            _ldm.SendSQLCommand("DELETE FROM ArtistsBooks WHERE BookId = @bookId",
-                                new[] { "@bookId" }, oldBook.Id);
+                            _ldm.SendSQLCommand("DELETE FROM ArtistsBooks WHERE BookId = @bookId AND ArtistId = @artistId",
+                                new[] { "@bookId", "@artistId" }, oldBook.Id, oldArtist.Id);
                         }
                     }
 
