@@ -116,6 +116,11 @@ namespace MobileSheetsCompanion
         private void InitializeList()
         {
             this.trackList.ItemsSource = _main.MusicEntries;
+            // Text typed into the filter box while the library was loading is applied now.
+            if (tbFilter.Text.Length > 0)
+            {
+                tbFilter_TextChanged(tbFilter, null);
+            }
             this.Title = "Select the Audio Tracks for the Song";
         }
 
@@ -246,10 +251,15 @@ namespace MobileSheetsCompanion
         /// <summary>
         /// An empty filter shows the whole library again. Otherwise an entry is kept when the text
         /// appears anywhere in its title, album or artist, ignoring case. The list is replaced each
-        /// time, so any sort set earlier is not kept.
+        /// time, so any sort set earlier is not kept. While the library is still loading nothing is
+        /// filtered; InitializeList applies the text once it has loaded.
         /// </summary>
         private void tbFilter_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (_main.MusicEntries == null)
+            {
+                return;
+            }
             if (tbFilter.Text.Length == 0)
             {
                 _filteredList = _main.MusicEntries;
