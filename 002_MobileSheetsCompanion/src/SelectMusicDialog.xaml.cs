@@ -69,9 +69,9 @@ namespace MobileSheetsCompanion
                         {
                             this.filePathText.Text = TrackPaths[0];
                             tbTrackTitle.Text = path;
-                            // The extension is taken as the last three characters, so "song.flac"
-                            // gives "lac" and "song.m4a" gives "m4a".
-                            ParseFile(path, path.Substring(path.Length - 3, 3).ToLower());
+                            // The extension is taken without its dot, so "song.flac" gives "flac"
+                            // and "song.m4a" gives "m4a".
+                            ParseFile(path, System.IO.Path.GetExtension(path).TrimStart('.').ToLower());
                         }
                     }
 
@@ -327,7 +327,7 @@ namespace MobileSheetsCompanion
 
             if (fb.ShowDialog() == true)
             {
-                AddFile(fb.FileName, fb.FileName.Substring(fb.FileName.Length - 3, 3).ToLower());
+                AddFile(fb.FileName, System.IO.Path.GetExtension(fb.FileName).TrimStart('.').ToLower());
             }
         }
 
@@ -425,7 +425,7 @@ namespace MobileSheetsCompanion
             try
             {
                 AudioTrack track = (AudioTrack)e.AddedItems[0];
-                ParseFile(track.File, track.File.Substring(track.File.Length - 3, 3).ToLower());
+                ParseFile(track.File, System.IO.Path.GetExtension(track.File).TrimStart('.').ToLower());
             }
             catch (Exception)
             {
