@@ -92,7 +92,7 @@ namespace MobileSheetsCompanion
                         _song.FromAndroid[0] = false;
 
                         //update images in db
-                        _ldm.SendSQLCommand("UPDATE Songs SET Pages = @page, StartingPage = @startingPage WHERE Id = @id", new[] {"@page", "@startingPage", "@id"}, new object[]{newPages, _song.StartingPage, _song.Id});
+                        _ldm.SendSQLCommand("UPDATE Songs SET Pages = @page, StartingPage = @startingPage WHERE Id = @id", new[] {"@page", "@startingPage", "@id"}, new object[]{_song.Pages, _song.StartingPage, _song.Id});
                         // The stored name keeps the old entry's folder prefix and appends the song
                         // id. For example "sub/old_7.pdf", a new file "C:\x\New.pdf" and id 7 give
                         // "sub/New_7.pdf". With no '/' in the old entry the result is "New_7.pdf".
