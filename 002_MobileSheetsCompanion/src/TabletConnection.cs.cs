@@ -130,7 +130,7 @@ namespace MobileSheetsCompanion
 
             // get the selected item...
             this.SelectedTabletIndex = tabletList.SelectedIndex;
-            this.SelectedTabletName = tabletList.SelectedItem.ToString();
+            this.SelectedTabletName = ((ConnectionRequest)tabletList.SelectedItem).Name;
 
             try
             {
