@@ -18,8 +18,6 @@ namespace MobileSheetsCompanion
                 int childrenCount = VisualTreeHelper.GetChildrenCount(reference);
                 for (int i = 0; i < childrenCount; i++)
                 {
-                    // A match on type but not name does not descend further, so a same-named
-                    // element nested inside it is never found.
                     var child = VisualTreeHelper.GetChild(reference, i);
                     // If the child is not of the request child type child
                     if (child.GetType() != childType)
@@ -40,6 +38,10 @@ namespace MobileSheetsCompanion
                             foundChild = child;
                             break;
                         }
+
+                        // A match on type but not name may still hold the named element.
+                        foundChild = FindChild(child, childName, childType);
+                        if (foundChild != null) break;
                     }
                     else
                     {
