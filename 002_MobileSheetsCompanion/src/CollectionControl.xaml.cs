@@ -700,19 +700,23 @@ namespace MobileSheetsCompanion
 				}
 			}
 
-			// Drag tracking only starts when the press lands on an item. Holding either Shift key
-			// adds to the current selection instead of replacing it.
-			if ((dObj != null) && (!this.librarySongList.SelectedItems.Contains(dObj)))
+			// Drag tracking only starts when the press lands on an item. A press on an item that is
+			// not selected yet selects it; holding either Shift key adds it to the current selection
+			// instead of replacing it. A press on a selected item keeps the whole selection to drag.
+			if (dObj != null)
 			{
 				_startDragItem = (MyListViewItem)dObj;
 
-				//if shift is not pressed clear the selectedItems
-				if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))
+				if (!((MyListViewItem)dObj).IsSelected)
 				{
-					(librarySongList).SelectedItems.Clear();
-				}
+					//if shift is not pressed clear the selectedItems
+					if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))
+					{
+						(librarySongList).SelectedItems.Clear();
+					}
 
-				((MyListViewItem)dObj).IsSelected = true;
+					((MyListViewItem)dObj).IsSelected = true;
+				}
 			}
 		}
 

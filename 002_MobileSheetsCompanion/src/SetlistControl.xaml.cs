@@ -509,9 +509,9 @@ namespace MobileSheetsCompanion {
         }
 
         /// <summary>
-        /// The drag origin is recorded only when the press lands on a row that is not already
-        /// selected. That row becomes selected, and the earlier selection is cleared unless Shift
-        /// is held.
+        /// The drag origin is recorded whenever the press lands on a row. A row that is not already
+        /// selected becomes selected, and the earlier selection is cleared unless Shift is held; a
+        /// press on a selected row keeps the selection, so every selected song can be dragged.
         /// </summary>
         private void librarySongList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
             _startDragItem = null;
@@ -525,12 +525,14 @@ namespace MobileSheetsCompanion {
                 }
                 parent = VisualTreeHelper.GetParent(parent);
             }
-            if (parent != null && !librarySongList.SelectedItems.Contains(parent)) {
+            if (parent != null) {
                 _startDragItem = (MyListViewItem)parent;
-                if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift)) {
-                    librarySongList.SelectedItems.Clear();
+                if (!((MyListViewItem)parent).IsSelected) {
+                    if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift)) {
+                        librarySongList.SelectedItems.Clear();
+                    }
+                    ((MyListViewItem)parent).IsSelected = true;
                 }
-                ((MyListViewItem)parent).IsSelected = true;
             }
         }
 
