@@ -99,9 +99,9 @@ namespace MobileSheetsCompanion
 			foreach (Song s in _ldm.Songs)
 			{
 				_displayList.Add(s);
-				// Songs start unmarked. The mark is set again only for the selected collection's
-				// songs in SelectCollection.
-				s.IsColColored = false;
+				// Only the songs of the selected collection keep their mark; SelectCollection sets
+				// it when a collection is picked.
+				s.IsColColored = _curCollection != null && _curCollection.Songs.Contains(s);
 			}
 		}
 
