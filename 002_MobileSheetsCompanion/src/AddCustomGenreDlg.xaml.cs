@@ -54,9 +54,8 @@ namespace MobileSheetsCompanion
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            // Trim is applied before saving, but the duplicate check ran on the untrimmed text. A
-            // name with trailing spaces can therefore pass the check and still match an existing
-            // name once trimmed.
+            // The name is saved trimmed; the duplicate check in tbName_TextChanged already ran on
+            // the trimmed text.
             tbName.Text = tbName.Text.Trim();
             if (!_isEdit)
             {
@@ -93,7 +92,7 @@ namespace MobileSheetsCompanion
 
         private void tbName_TextChanged(object sender, TextChangedEventArgs e)
         {
-            btnOK.IsEnabled = tbName.Text.Length > 0 && !NameInUse(tbName.Text);
+            btnOK.IsEnabled = tbName.Text.Trim().Length > 0 && !NameInUse(tbName.Text.Trim());
         }
 
         /// <summary>
