@@ -30,7 +30,7 @@ namespace MobileSheetsCompanion
         public SetlistNameDialog(string name)
         {
             InitializeComponent();
-            // Setting Text raises TextChanged, which enables OK when the given name is non-empty.
+            // Setting Text raises TextChanged, which enables OK when the given name is not blank.
             setlistName.Text = name;
 
             setlistName.Focus();
@@ -53,7 +53,7 @@ namespace MobileSheetsCompanion
 
         private void setlistName_TextChanged(object sender, TextChangedEventArgs e)
         {
-            okButton.IsEnabled = setlistName.Text.Length > 0;
+            okButton.IsEnabled = setlistName.Text.Trim().Length > 0;
         }
 
         private string _name = "";
