@@ -66,7 +66,8 @@ namespace MobileSheetsCompanion {
         }
 
         /// <summary>
-        /// The whole library is loaded into the display list and every in-set mark is reset.
+        /// The whole library is loaded into the display list; only the songs of the selected
+        /// setlist keep their in-set mark.
         /// </summary>
         private void CopyList() {
             if (_ldm == null)
@@ -75,7 +76,7 @@ namespace MobileSheetsCompanion {
             _displayList.Clear();
             foreach (Song song in _ldm.Songs) {
                 _displayList.Add(song);
-                song.IsSetColored = false;
+                song.IsSetColored = _curSetlist != null && _curSetlist.Songs.Contains(song);
             }
         }
 
