@@ -275,10 +275,9 @@ namespace MobileSheetsCompanion {
                     if (item != null && item.IsSelected) {
                         try {
                             Song song = (Song)item.Content;
-                            // This deletes every row for this song in this setlist, so a song
-                            // listed more than once loses all of its database rows while only one
-                            // copy leaves the list.
-                            _ldm.SendSQLCommand("DELETE FROM SetlistSong WHERE SongId = @id AND SetlistId = @setlistId", new String[] { "@id", "setlistId" }, new object[] { song.Id, _curSetlist.Id });
+                            // Only the row at this position is deleted (rows are kept in Id
+                            // order), so a song listed more than once keeps its other copies.
+                            _ldm.SendSQLCommand("DELETE FROM SetlistSong WHERE Id = (SELECT Id FROM SetlistSong WHERE SetlistId = @setlistId ORDER BY Id LIMIT 1 OFFSET @index)", new String[] { "@setlistId", "@index" }, new object[] { _curSetlist.Id, i });
                             _curSetlist.Songs.RemoveAt(i);
                             // The in-set mark is cleared only when no other copy of the song is
                             // left in the setlist.
