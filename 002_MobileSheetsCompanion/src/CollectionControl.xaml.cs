@@ -403,6 +403,11 @@ namespace MobileSheetsCompanion
 
 		private void clearSongsMenuItem_Click(object sender, RoutedEventArgs e)
 		{
+			if (_curCollection == null)
+			{
+				return;
+			}
+
 			MessageBoxResult result = MessageBox.Show("Are you sure you want to clear all songs from the collection?",
 							  "Confirm Clear",
 							  MessageBoxButton.OKCancel,

@@ -296,6 +296,9 @@ namespace MobileSheetsCompanion {
         }
 
         private void clearSongsMenuItem_Click(object sender, RoutedEventArgs e) {
+            if (_curSetlist == null)
+                return;
+
             if (MessageBox.Show("Are you sure you want to clear all songs from the setlist?", "Confirm Clear", MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK) {
                 foreach (Song song in _curSetlist.Songs) {
                     song.IsSetColored = false;
