@@ -99,9 +99,9 @@ namespace MobileSheetsCompanion
 			foreach (Song s in _ldm.Songs)
 			{
 				_displayList.Add(s);
-				// Songs start unmarked. The mark is set again only for the selected collection's
-				// songs in SelectCollection.
-				s.IsColColored = false;
+				// Only the songs of the selected collection keep their mark; SelectCollection sets
+				// it when a collection is picked.
+				s.IsColColored = _curCollection != null && _curCollection.Songs.Contains(s);
 			}
 		}
 
@@ -403,6 +403,11 @@ namespace MobileSheetsCompanion
 
 		private void clearSongsMenuItem_Click(object sender, RoutedEventArgs e)
 		{
+			if (_curCollection == null)
+			{
+				return;
+			}
+
 			MessageBoxResult result = MessageBox.Show("Are you sure you want to clear all songs from the collection?",
 							  "Confirm Clear",
 							  MessageBoxButton.OKCancel,
@@ -700,19 +705,23 @@ namespace MobileSheetsCompanion
 				}
 			}
 
-			// Drag tracking only starts when the press lands on an item. Holding either Shift key
-			// adds to the current selection instead of replacing it.
-			if ((dObj != null) && (!this.librarySongList.SelectedItems.Contains(dObj)))
+			// Drag tracking only starts when the press lands on an item. A press on an item that is
+			// not selected yet selects it; holding either Shift key adds it to the current selection
+			// instead of replacing it. A press on a selected item keeps the whole selection to drag.
+			if (dObj != null)
 			{
 				_startDragItem = (MyListViewItem)dObj;
 
-				//if shift is not pressed clear the selectedItems
-				if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))
+				if (!((MyListViewItem)dObj).IsSelected)
 				{
-					(librarySongList).SelectedItems.Clear();
-				}
+					//if shift is not pressed clear the selectedItems
+					if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))
+					{
+						(librarySongList).SelectedItems.Clear();
+					}
 
-				((MyListViewItem)dObj).IsSelected = true;
+					((MyListViewItem)dObj).IsSelected = true;
+				}
 			}
 		}
 

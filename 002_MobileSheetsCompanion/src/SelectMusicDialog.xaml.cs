@@ -69,9 +69,9 @@ namespace MobileSheetsCompanion
                         {
                             this.filePathText.Text = TrackPaths[0];
                             tbTrackTitle.Text = path;
-                            // The extension is taken as the last three characters, so "song.flac"
-                            // gives "lac" and "song.m4a" gives "m4a".
-                            ParseFile(path, path.Substring(path.Length - 3, 3).ToLower());
+                            // The extension is taken without its dot, so "song.flac" gives "flac"
+                            // and "song.m4a" gives "m4a".
+                            ParseFile(path, System.IO.Path.GetExtension(path).TrimStart('.').ToLower());
                         }
                     }
 
@@ -116,6 +116,11 @@ namespace MobileSheetsCompanion
         private void InitializeList()
         {
             this.trackList.ItemsSource = _main.MusicEntries;
+            // Text typed into the filter box while the library was loading is applied now.
+            if (tbFilter.Text.Length > 0)
+            {
+                tbFilter_TextChanged(tbFilter, null);
+            }
             this.Title = "Select the Audio Tracks for the Song";
         }
 
@@ -246,10 +251,15 @@ namespace MobileSheetsCompanion
         /// <summary>
         /// An empty filter shows the whole library again. Otherwise an entry is kept when the text
         /// appears anywhere in its title, album or artist, ignoring case. The list is replaced each
-        /// time, so any sort set earlier is not kept.
+        /// time, so any sort set earlier is not kept. While the library is still loading nothing is
+        /// filtered; InitializeList applies the text once it has loaded.
         /// </summary>
         private void tbFilter_TextChanged(object sender, TextChangedEventArgs e)
         {
+            if (_main.MusicEntries == null)
+            {
+                return;
+            }
             if (tbFilter.Text.Length == 0)
             {
                 _filteredList = _main.MusicEntries;
@@ -317,7 +327,7 @@ namespace MobileSheetsCompanion
 
             if (fb.ShowDialog() == true)
             {
-                AddFile(fb.FileName, fb.FileName.Substring(fb.FileName.Length - 3, 3).ToLower());
+                AddFile(fb.FileName, System.IO.Path.GetExtension(fb.FileName).TrimStart('.').ToLower());
             }
         }
 
@@ -415,7 +425,7 @@ namespace MobileSheetsCompanion
             try
             {
                 AudioTrack track = (AudioTrack)e.AddedItems[0];
-                ParseFile(track.File, track.File.Substring(track.File.Length - 3, 3).ToLower());
+                ParseFile(track.File, System.IO.Path.GetExtension(track.File).TrimStart('.').ToLower());
             }
             catch (Exception)
             {

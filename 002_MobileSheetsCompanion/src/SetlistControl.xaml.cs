@@ -66,7 +66,8 @@ namespace MobileSheetsCompanion {
         }
 
         /// <summary>
-        /// The whole library is loaded into the display list and every in-set mark is reset.
+        /// The whole library is loaded into the display list; only the songs of the selected
+        /// setlist keep their in-set mark.
         /// </summary>
         private void CopyList() {
             if (_ldm == null)
@@ -75,7 +76,7 @@ namespace MobileSheetsCompanion {
             _displayList.Clear();
             foreach (Song song in _ldm.Songs) {
                 _displayList.Add(song);
-                song.IsSetColored = false;
+                song.IsSetColored = _curSetlist != null && _curSetlist.Songs.Contains(song);
             }
         }
 
@@ -274,10 +275,9 @@ namespace MobileSheetsCompanion {
                     if (item != null && item.IsSelected) {
                         try {
                             Song song = (Song)item.Content;
-                            // This deletes every row for this song in this setlist, so a song
-                            // listed more than once loses all of its database rows while only one
-                            // copy leaves the list.
-                            _ldm.SendSQLCommand("DELETE FROM SetlistSong WHERE SongId = @id AND SetlistId = @setlistId", new String[] { "@id", "setlistId" }, new object[] { song.Id, _curSetlist.Id });
+                            // Only the row at this position is deleted (rows are kept in Id
+                            // order), so a song listed more than once keeps its other copies.
+                            _ldm.SendSQLCommand("DELETE FROM SetlistSong WHERE Id = (SELECT Id FROM SetlistSong WHERE SetlistId = @setlistId ORDER BY Id LIMIT 1 OFFSET @index)", new String[] { "@setlistId", "@index" }, new object[] { _curSetlist.Id, i });
                             _curSetlist.Songs.RemoveAt(i);
                             // The in-set mark is cleared only when no other copy of the song is
                             // left in the setlist.
@@ -296,6 +296,9 @@ namespace MobileSheetsCompanion {
         }
 
         private void clearSongsMenuItem_Click(object sender, RoutedEventArgs e) {
+            if (_curSetlist == null)
+                return;
+
             if (MessageBox.Show("Are you sure you want to clear all songs from the setlist?", "Confirm Clear", MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK) {
                 foreach (Song song in _curSetlist.Songs) {
                     song.IsSetColored = false;
@@ -509,9 +512,9 @@ namespace MobileSheetsCompanion {
         }
 
         /// <summary>
-        /// The drag origin is recorded only when the press lands on a row that is not already
-        /// selected. That row becomes selected, and the earlier selection is cleared unless Shift
-        /// is held.
+        /// The drag origin is recorded whenever the press lands on a row. A row that is not already
+        /// selected becomes selected, and the earlier selection is cleared unless Shift is held; a
+        /// press on a selected row keeps the selection, so every selected song can be dragged.
         /// </summary>
         private void librarySongList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
             _startDragItem = null;
@@ -525,12 +528,14 @@ namespace MobileSheetsCompanion {
                 }
                 parent = VisualTreeHelper.GetParent(parent);
             }
-            if (parent != null && !librarySongList.SelectedItems.Contains(parent)) {
+            if (parent != null) {
                 _startDragItem = (MyListViewItem)parent;
-                if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift)) {
-                    librarySongList.SelectedItems.Clear();
+                if (!((MyListViewItem)parent).IsSelected) {
+                    if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift)) {
+                        librarySongList.SelectedItems.Clear();
+                    }
+                    ((MyListViewItem)parent).IsSelected = true;
                 }
-                ((MyListViewItem)parent).IsSelected = true;
             }
         }
 
