@@ -855,10 +855,10 @@ namespace MobileSheetsCompanion
 
         /// <summary>
         /// Underscores become spaces, and runs of spaces collapse to one. A space is inserted
-        /// before an uppercase letter only when no uppercase letter has appeared yet. For non-PDF
-        /// files, trailing digits before the extension are dropped, so page numbers vanish. For
-        /// example, "myFavorite_song02.jpg" gives "my Favorite song", while "song02.pdf" keeps
-        /// "song02".
+        /// before an uppercase letter unless it starts the name or follows a space or another
+        /// uppercase letter. For non-PDF files, trailing digits before the extension are dropped,
+        /// so page numbers vanish. For example, "myFavorite_song02.jpg" gives "my Favorite song",
+        /// "MoonRiver.png" gives "Moon River", and "song02.pdf" keeps "song02".
         /// </summary>
         protected string ExtractSongName(String fileName, bool isFullPath)
         {
@@ -909,6 +909,7 @@ namespace MobileSheetsCompanion
                     else
                     {
                         lastSpace = false;
+                        lastUCase = false;
                         result += c;
                     }
                 }
