@@ -4,15 +4,6 @@ using System.Net;
 using System.Threading;
 using LibraryStorage;
 
-// Namespaces that MainWindow.TaskProgress.cs names in a using and does not need.
-namespace Ookii.Dialogs.Wpf
-{
-}
-
-namespace System.Windows.Automation
-{
-}
-
 namespace MobileSheetsCompanion
 {
     /// <summary>

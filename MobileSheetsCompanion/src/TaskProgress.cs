@@ -1,6 +1,3 @@
-using Ookii.Dialogs.Wpf;
-using System.Windows.Automation;
-
 namespace MobileSheetsCompanion
 {
     public class TaskProgress
