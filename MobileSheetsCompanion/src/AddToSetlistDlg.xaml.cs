@@ -7,7 +7,7 @@ using LibraryStorage;
 namespace MobileSheetsCompanion
 {
     /// <summary>
-    /// Interaction logic for addtosetlistdlg.xaml
+    /// Interaction logic for AddToSetlistDlg.xaml
     /// </summary>
     public partial class AddToSetlistDlg : Window
     {
