@@ -1058,9 +1058,8 @@ namespace LibraryStorage
                 // Zoom rows are numbered from page 0 in list order. ReadSongs reads them back
                 // sorted by Page.
                 int page = 0;
-                foreach (float f in zooms)
+                foreach (float zoom in zooms)
                 {
-                    float zoom = (float)f;
                     cmd = new SQLiteCommand("INSERT INTO ZoomPerPage (SongId,Page,Zoom) VALUES (@song,@page,@zoom)",
                         _conn);
                     cmd.Parameters.AddWithValue("@song", songId);
