@@ -1925,9 +1925,9 @@ namespace LibraryStorage
         {
             if (!_createDictionaries)
                 return null;
-            Genre genre0 = null;
-            _genreLookup.TryGetValue(genre, out genre0);
-            return genre0;
+            Genre genreObj = null;
+            _genreLookup.TryGetValue(genre, out genreObj);
+            return genreObj;
         }
 
         /**
