@@ -1013,7 +1013,7 @@ namespace LibraryStorage
                 // The song Id is appended to each image name so files from different songs with
                 // the same name do not collide. For example, page1.png on song 42 becomes
                 // page1_42.png.
-                String remDirName = "_" + songId;
+                String nameSuffix = "_" + songId;
 
                 //Rename the image files unless they are copies that already exist
                 if (!isCopy)
@@ -1031,18 +1031,18 @@ namespace LibraryStorage
                         // device-storage form, a bare file name.
                         if (storageLocation == 1 && SDPath != null && SDPath.Length > 0) //SD card
                         {
-                            images[i] = SDPath + "/" + (createSubDir ? extDirName + "/" : "") + name + remDirName + ext;
+                            images[i] = SDPath + "/" + (createSubDir ? extDirName + "/" : "") + name + nameSuffix + ext;
                         }
                         else if (storageLocation == 2) //Removable storage
                         {
                             // Only the local copy of removablePath is changed. A trailing slash is
                             // ensured so the file name does not run into the folder name.
                             if (!removablePath.EndsWith("/")) removablePath += "/";
-                            images[i] = removablePath + (createSubDir ? extDirName + "/" : "") + name + remDirName + ext;
+                            images[i] = removablePath + (createSubDir ? extDirName + "/" : "") + name + nameSuffix + ext;
                         }
                         else //Device storage
                         {
-                            images[i] = name + remDirName + ext;
+                            images[i] = name + nameSuffix + ext;
                         }
                     }
                 }
