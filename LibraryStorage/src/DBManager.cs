@@ -1397,7 +1397,7 @@ namespace LibraryStorage
                 {
                     // SELECT * positions: 0 is Id, 2 is Name and 3 is PageNum. Column 1, SongId,
                     // is skipped because the song is passed in.
-                    bookmark = new Bookmark(reader.GetInt32(0), reader.GetString(2), reader.GetInt32(3), song);
+                    bookmark = new Bookmark(reader.GetInt32(TableDefinitions.BOOKMARK_ID_INDEX), reader.GetString(TableDefinitions.BOOKMARK_NAME_INDEX), reader.GetInt32(TableDefinitions.BOOKMARK_PAGENUM_INDEX), song);
                     song.Bookmarks.Add(bookmark);
                 }
                 catch (Exception e)
@@ -1441,9 +1441,9 @@ namespace LibraryStorage
                     // ZoomEnd 10. This matches the CreateTables layout and also the order the
                     // upgrade steps add them (Zoom at 10, Version at 12, ZoomEnd at 14). Adding a
                     // column anywhere but the end shifts these indexes.
-                    link = new Link(reader.GetInt32(0), reader.GetFloat(2), reader.GetFloat(3), reader.GetFloat(4),
-                        reader.GetFloat(5), reader.GetInt32(6), reader.GetInt32(7), reader.GetFloat(8),
-                        reader.GetFloat(10), song, reader.GetInt32(9));
+                    link = new Link(reader.GetInt32(TableDefinitions.LINKS_ID_INDEX), reader.GetFloat(TableDefinitions.LINKS_START_POINTX_INDEX), reader.GetFloat(TableDefinitions.LINKS_START_POINTY_INDEX), reader.GetFloat(TableDefinitions.LINKS_END_POINTX_INDEX),
+                        reader.GetFloat(TableDefinitions.LINKS_END_POINTY_INDEX), reader.GetInt32(TableDefinitions.LINKS_START_PAGE_INDEX), reader.GetInt32(TableDefinitions.LINKS_END_PAGE_INDEX), reader.GetFloat(TableDefinitions.LINKS_ZOOM_START_INDEX),
+                        reader.GetFloat(TableDefinitions.LINKS_ZOOM_END_INDEX), song, reader.GetInt32(TableDefinitions.LINKS_VERSION_INDEX));
                     song.Links.Add(link);
                 }
                 catch (Exception e)
@@ -1489,15 +1489,15 @@ namespace LibraryStorage
             {
                 try
                 {
-                    page = reader.GetInt32(2);
+                    page = reader.GetInt32(TableDefinitions.ANNOTATIONS_PAGE_NUM_INDEX);
                     while(listPage < page)
                     {
                         bigList.Add(groupList);
                         groupList = new AnnotationGroupList();
                         listPage++;
                     }
-                    int id = reader.GetInt32(0);
-                    int groupNum = reader.GetInt32(4);
+                    int id = reader.GetInt32(TableDefinitions.ANNOTATIONS_ID_INDEX);
+                    int groupNum = reader.GetInt32(TableDefinitions.ANNOTATIONS_GROUP_INDEX);
                     // Column 4 is GroupNum in the AnnotationsBase layout (Id, SongId, Page, Type,
                     // GroupNum, ...). Only the Id is kept on the Annotation.
                     groupList.addAnnotation(groupNum, new Annotation(id));
@@ -1553,7 +1553,7 @@ namespace LibraryStorage
                 try
                 {
                     List<int> songIds = new List<int>();
-                    int id = reader.GetInt32(0);
+                    int id = reader.GetInt32(TableDefinitions.BOOKS_ID_INDEX);
                     cmd = new SQLiteCommand("SELECT SongId FROM BookSongs WHERE BookId = @bookId ORDER BY Id",
                         _conn);
                     cmd.Parameters.AddWithValue("@bookId", id);
@@ -1564,7 +1564,7 @@ namespace LibraryStorage
                     }
                     songReader.Close();
                     // Songs are resolved through songMapping, so ReadSongs must run first.
-                    Book book = new Book(id, reader.GetString(1), songIds, songMapping);
+                    Book book = new Book(id, reader.GetString(TableDefinitions.BOOKS_TITLE_INDEX), songIds, songMapping);
                     books.Add(book);
                     bookMapping[book.Id] = book;
                     if (_createDictionaries)
@@ -1610,7 +1610,7 @@ namespace LibraryStorage
                 {
                     List<int> bookIds = new List<int>();
                     List<int> songIds = new List<int>();
-                    int id = reader.GetInt32(0);
+                    int id = reader.GetInt32(TableDefinitions.ARTISTS_ID_INDEX);
                     cmd = new SQLiteCommand("SELECT BookId FROM ArtistsBooks WHERE ArtistId = @artistId ORDER BY Id",
                         _conn);
                     cmd.Parameters.AddWithValue("@artistId", id);
@@ -1630,7 +1630,7 @@ namespace LibraryStorage
                     }
                     bookReader.Close();
                     // Books are resolved through bookMapping, so ReadBooks must run before this.
-                    Artist artist = new Artist(id, reader.GetString(1), bookIds, songIds, bookMapping, songMapping);
+                    Artist artist = new Artist(id, reader.GetString(TableDefinitions.ARTISTS_NAME_INDEX), bookIds, songIds, bookMapping, songMapping);
                     artists.Add(artist);
                     if(_createDictionaries)
                         _artistLookup[artist.Name] = artist;
@@ -1722,7 +1722,7 @@ namespace LibraryStorage
             {
                 try
                 {
-                    CustomGenre genre = new CustomGenre(reader.GetInt32(0), reader.GetString(1));
+                    CustomGenre genre = new CustomGenre(reader.GetInt32(TableDefinitions.CUSTOM_GENRES_ID_INDEX), reader.GetString(TableDefinitions.CUSTOM_GENRES_NAME_INDEX));
                     customGenres.Add(genre);
                 }
                 catch (Exception e)
@@ -1759,12 +1759,12 @@ namespace LibraryStorage
             {
                 try
                 {
-                    int songId = reader.GetInt32(1);
+                    int songId = reader.GetInt32(TableDefinitions.RECENT_SONG_INDEX);
                     Song song;
                     // Recent entries whose song was not loaded are skipped rather than failing.
                     if (songMapping.TryGetValue(songId, out song))
                     {
-                        Recent newRecent = new Recent(reader.GetInt32(0), song);
+                        Recent newRecent = new Recent(reader.GetInt32(TableDefinitions.RECENT_ID_INDEX), song);
                         recent.Add(newRecent);
                     }
                 }
@@ -1804,7 +1804,7 @@ namespace LibraryStorage
                 try
                 {
                     List<int> songIds = new List<int>();
-                    int id = reader.GetInt32(0);
+                    int id = reader.GetInt32(TableDefinitions.SETLIST_ID_INDEX);
                     cmd = new SQLiteCommand("SELECT SongId FROM SetlistSong WHERE SetlistId = @setlistId ORDER BY Id",
                         _conn);
                     cmd.Parameters.AddWithValue("@setlistId", id);
@@ -1814,7 +1814,7 @@ namespace LibraryStorage
                         songIds.Add(songReader.GetInt32(0));
                     }
                     songReader.Close();
-                    Setlist setlist = new Setlist(id, reader.GetString(1), songIds,songMapping);
+                    Setlist setlist = new Setlist(id, reader.GetString(TableDefinitions.SETLIST_NAME_INDEX), songIds,songMapping);
                     setlists.Add(setlist);
                     songIds.Clear();
                 }
@@ -1854,7 +1854,7 @@ namespace LibraryStorage
                 try
                 {
                     List<int> songIds = new List<int>();
-                    int id = reader.GetInt32(0);
+                    int id = reader.GetInt32(TableDefinitions.COLLECTION_ID_INDEX);
                     cmd = new SQLiteCommand("SELECT SongId FROM CollectionSong WHERE CollectionId = @collectionId ORDER BY Id",
                         _conn);
                     cmd.Parameters.AddWithValue("@collectionId", id);
@@ -1864,7 +1864,7 @@ namespace LibraryStorage
                         songIds.Add(songReader.GetInt32(0));
                     }
                     songReader.Close();
-                    Collection collection = new Collection(id, reader.GetString(1), songIds, songMapping);
+                    Collection collection = new Collection(id, reader.GetString(TableDefinitions.COLLECTION_NAME_INDEX), songIds, songMapping);
                     collections.Add(collection);
                     songIds.Clear();
                 }
