@@ -148,7 +148,7 @@ namespace LibraryStorage
         public const int AUDIO_FILE_INDEX = 3;
         #endregion
 
-        #region Ztable ExtraData
+        #region Table ExtraData
         /// <summary>
         /// Free-form notes and a tag attached to a song.
         /// </summary>
