@@ -255,8 +255,7 @@ namespace LibraryStorage
 
         protected Bitmap getDefaultBitmap()
         {
-            Bitmap defaultB = null;
-            return defaultB;
+            return null;
         }
 
         public void drawChord()
