@@ -56,7 +56,7 @@ namespace LibraryStorage
 
             lastGroup = group;
             lastList = groups[group];
-            lastList.Add(annotation);;
+            lastList.Add(annotation);
         }
 
         /// <summary>
