@@ -2299,9 +2299,9 @@ namespace Utility
             _curSong.LocalImages.RemoveAt(index1);
             _curSong.LocalImages.Insert(index2, img);
 
-            bool isString = _curSong.FromAndroid[index1];
+            bool fromAndroid = _curSong.FromAndroid[index1];
             _curSong.FromAndroid.RemoveAt(index1);
-            _curSong.FromAndroid.Insert(index2, isString);
+            _curSong.FromAndroid.Insert(index2, fromAndroid);
 
             AnnotationGroupList annGroup = _curSong.Annotations[index1];
             _curSong.Annotations.RemoveAt(index1);
