@@ -379,7 +379,7 @@ namespace Utility
         {
             // Runs until StopRendering or StartRender replaces _renderThread, and then ends at the
             // top of the loop, holding no mutex. Requests are handled one at a time in queue order.
-            RenderRequest song = null;
+            RenderRequest request = null;
             byte[] bytes = null;
             IntPtr mem = IntPtr.Zero;
             int size = -1, width = 0, height = 0;
@@ -398,11 +398,11 @@ namespace Utility
                         _renderMutex.ReleaseMutex();
                         continue;
                     }
-                    song = _renderQueue[0];
+                    request = _renderQueue[0];
                     _renderQueue.RemoveAt(0);
                     // songIndex must still be valid in _setList when the request is dequeued.
                     // Clearing the set list also clears the queue, which keeps these in step.
-                    curSong = _setList[song.songIndex];
+                    curSong = _setList[request.songIndex];
                     _renderMutex.ReleaseMutex();
 
                     //render object
@@ -410,15 +410,15 @@ namespace Utility
                     {
                         // Image files are loaded on the UI thread, because WPF Image elements must
                         // be created there. Only the PDF rasterising runs on this thread.
-                        if (song.file != null)
+                        if (request.file != null)
                         {
-                            _container.Dispatcher.BeginInvoke(_imgDel, song.file, song.pageNum, song.songIndex, song.zoom);
+                            _container.Dispatcher.BeginInvoke(_imgDel, request.file, request.pageNum, request.songIndex, request.zoom);
                         }
                     }
-                    else if (song.documentId >= 0)
+                    else if (request.documentId >= 0)
                     {
                         mem = IntPtr.Zero;
-                        int actualPage = curSong.GetActualPage(song.pageNum);
+                        int actualPage = curSong.GetActualPage(request.pageNum);
                         // Skips pages beyond the song's range within the document, for example
                         // after pages were removed.
                         if (actualPage < (curSong.StartingPage + curSong.Pages))
@@ -427,7 +427,7 @@ namespace Utility
                             try
                             {
 
-                                RenderBitmap(song.documentId, actualPage, song.zoom, (int)_containerWidth, (int)_containerHeight, out size, out width, out height, out mem);
+                                RenderBitmap(request.documentId, actualPage, request.zoom, (int)_containerWidth, (int)_containerHeight, out size, out width, out height, out mem);
                             }
                             catch (AccessViolationException) { }
                             _dllMutex.ReleaseMutex();
@@ -439,7 +439,7 @@ namespace Utility
                                     // The native buffer is released only after it has been copied
                                     // into managed memory.
                                     FreeMemory(ref mem);
-                                    _container.Dispatcher.BeginInvoke(_pdfDel, song.documentId, bytes, width, height, song.pageNum, song.songIndex, song.zoom);
+                                    _container.Dispatcher.BeginInvoke(_pdfDel, request.documentId, bytes, width, height, request.pageNum, request.songIndex, request.zoom);
                                 }
                                 catch (Exception) {
                                     mem = IntPtr.Zero;
@@ -447,7 +447,7 @@ namespace Utility
                             }
                             else
                             {
-                                MessageBox.Show("Failed to render page " + song.pageNum);
+                                MessageBox.Show("Failed to render page " + request.pageNum);
                             }
                         }
                     }
@@ -1109,7 +1109,7 @@ namespace Utility
             RemoveUnnecessaryBitmaps(_curPageNum, _curSongIndex);
             RenderQueueRemove(_curPageNum - 3, _curSongIndex);
 
-            RenderRequest song = null;
+            RenderRequest request = null;
             Song curSong = null;
 
             // check1 means the page two steps ahead falls outside the current song, so the
@@ -1123,10 +1123,10 @@ namespace Utility
             {
                 if (check2)
                 {
-                    song = new RenderRequest();
+                    request = new RenderRequest();
                     curSong = _setList[_curSongIndex + offset];
-                    song.pageNum = next ? 0 : (curSong.Pages - 1);
-                    song.songIndex = _curSongIndex + offset;
+                    request.pageNum = next ? 0 : (curSong.Pages - 1);
+                    request.songIndex = _curSongIndex + offset;
                 }
             }
             else if (_bufferedImages.Count < 5)
@@ -1134,26 +1134,26 @@ namespace Utility
                 // Prefetches the page two steps ahead within the same song.
                 if ((_curSong.Pages > 5) || BufferContains(_curSongIndex, _curPageNum + 2*offset, _curSong.ZoomPerPage[_curPageNum + 2*offset]) == null)
                 {
-                    song = new RenderRequest();
+                    request = new RenderRequest();
                     curSong = _curSong;
-                    song.pageNum = _curPageNum + 2 * offset;
-                    song.songIndex = _curSongIndex;
+                    request.pageNum = _curPageNum + 2 * offset;
+                    request.songIndex = _curSongIndex;
                 }
             }
 
-            if (curSong != null && song != null)
+            if (curSong != null && request != null)
             {
                 if (_curDocId == -1)
                 {
                     // Image-file songs need a path. PDF requests use the document id instead.
-                    song.file = _isEditMode ? curSong.GetLocalImage(song.pageNum) : curSong.GetImage(song.pageNum);
+                    request.file = _isEditMode ? curSong.GetLocalImage(request.pageNum) : curSong.GetImage(request.pageNum);
                 }
 
-                song.documentId = _curDocId;
-                song.height = _containerHeight;
-                song.width = _containerWidth;
-                song.zoom = _applyZoom ? curSong.ZoomPerPage[song.pageNum] : 100;
-                _renderQueue.Add(song);
+                request.documentId = _curDocId;
+                request.height = _containerHeight;
+                request.width = _containerWidth;
+                request.zoom = _applyZoom ? curSong.ZoomPerPage[request.pageNum] : 100;
+                _renderQueue.Add(request);
                 _renderEvent.Set();
             }
 
@@ -1306,11 +1306,11 @@ namespace Utility
 
             // Only the first matching request is removed. The loop stops straight after Remove, so
             // the enumerator is never advanced over the changed list.
-            foreach (RenderRequest song in _renderQueue)
+            foreach (RenderRequest request in _renderQueue)
             {
-                if (song.songIndex == songIndex && song.pageNum == pageNum)
+                if (request.songIndex == songIndex && request.pageNum == pageNum)
                 {
-                    _renderQueue.Remove(song);
+                    _renderQueue.Remove(request);
                     break;
                 }
             }
