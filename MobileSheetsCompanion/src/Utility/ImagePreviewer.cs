@@ -1415,21 +1415,21 @@ namespace Utility
             int songPages = _curSong.Pages;
             // Up to three pages from the target are handled, fewer near the end of the song, and
             // two more near the start of the list.
-            int startedThreads = songPages < 3 ? songPages : 3;
+            int pagesToLoad = songPages < 3 ? songPages : 3;
             
             if (songPages - pageNum < 4)
-                startedThreads = songPages - pageNum;
+                pagesToLoad = songPages - pageNum;
 
             if (pageNum < 3 && songIndex == 0)
             {
-                startedThreads += 2;
+                pagesToLoad += 2;
             }
 
             double zoom = _applyZoom ? _curSong.ZoomPerPage[pageNum] : 100;
 
             bool hasAdded = true;
 
-            for (int i = pageNum; i < pageNum + startedThreads && i < songPages; i++)
+            for (int i = pageNum; i < pageNum + pagesToLoad && i < songPages; i++)
             {
                 zoom = _applyZoom ? _curSong.ZoomPerPage[i] : 100;
                 if (docId >= 0)
@@ -1505,7 +1505,7 @@ namespace Utility
 
             // When few pages are left in this song, the first pages of the next song are
             // prefetched.
-            if (startedThreads < 3 && _curSongIndex + 1 < _setList.Count)
+            if (pagesToLoad < 3 && _curSongIndex + 1 < _setList.Count)
             {
                 //check for next song
                 int index = _curSongIndex + 1;
@@ -1524,7 +1524,7 @@ namespace Utility
                 }
                 pageIndex++;
 
-                if (startedThreads == 1)
+                if (pagesToLoad == 1)
                 {
                     if (nextSongObj.Images.Count == 1)
                     {
@@ -1549,12 +1549,12 @@ namespace Utility
                 }
             }
 
-            int currSong = 0;
+            int previousSongCount = 0;
             // Queues up to two earlier pages. When fewer than two exist, the previous songs' last
             // pages are prefetched instead.
             if (pageNum > 1)
             {
-                currSong = pageNum > 2 ? 0 : 1;
+                previousSongCount = pageNum > 2 ? 0 : 1;
                 for (int i = 1; i < (pageNum > 2 ? 3 : 2); i++)
                 {
                     int currIndex = _curSong.GetImageIndex(pageNum - i);
@@ -1577,10 +1577,10 @@ namespace Utility
             }
             else
             {
-                currSong = 2;
+                previousSongCount = 2;
             }
 
-            if (currSong > 0 && _curSongIndex > 0)
+            if (previousSongCount > 0 && _curSongIndex > 0)
             {
                 int currIndex = _curSongIndex - 1;
                 int returnImageIndex = -1;
@@ -1598,7 +1598,7 @@ namespace Utility
                     }
                 }
 
-                if (currSong == 2 && _curSongIndex > 1)
+                if (previousSongCount == 2 && _curSongIndex > 1)
                 {
                     currIndex = _curSongIndex - 2;
                     returnImageIndex = -1;
