@@ -1907,14 +1907,14 @@ namespace Utility
             _dllMutex.ReleaseMutex();
             if (docId == -1 && needPw != false)
             {
-                string str = "";
+                string pass = "";
                 while (docId == -1 && needPw != false)
                 {
                     bool save = true;
-                    string newPass = _parent.AskForPassword(file, str, ref save);
+                    string newPass = _parent.AskForPassword(file, pass, ref save);
                     if (newPass != null)
                     {
-                        str = newPass;
+                        pass = newPass;
                         _dllMutex.WaitOne();
                         docId = LoadPdf(file, true, ref needPw, newPass);
                         _dllMutex.ReleaseMutex();
