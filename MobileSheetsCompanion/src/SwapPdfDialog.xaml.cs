@@ -179,13 +179,13 @@ namespace MobileSheetsCompanion
                             _ldm.SendSQLCommand("DELETE FROM Bookmarks WHERE SongId = @id", new[] { "@id" }, new object[] { _song.Id });
                             // The song's bookmarks are cleared and each one is re-added through
                             // AddBookmark, with -1 passed as the starting id.
-                            List<Bookmark> reverseBookmarks = new List<Bookmark>();
+                            List<Bookmark> bookmarks = new List<Bookmark>();
                             foreach (var b in _song.Bookmarks) //required due to foreach modification issue
                             {
-                                reverseBookmarks.Add(b);
+                                bookmarks.Add(b);
                             }
                             _song.Bookmarks.Clear();
-                            foreach (var b in reverseBookmarks)
+                            foreach (var b in bookmarks)
                             {
                                 int id = -1;
                                 _ldm.AddBookmark(_song, b.Name, b.PageNum, ref id, false);
