@@ -461,7 +461,7 @@ namespace MobileSheetsCompanion
 
             if (obj != null)
             {
-                AudioTrack item = ((ListViewItem)(obj as ListViewItem)).Content as AudioTrack;
+                AudioTrack item = ((ListViewItem)obj).Content as AudioTrack;
                 if (item != null)
                 {
                     _audioTracks.Remove(item);
