@@ -1479,9 +1479,9 @@ namespace MobileSheetsCompanion
                     {
                         index = image.IndexOf(extBase);
                         if (index >= 0)
-                            imageList.Items.Add((index == 0 ? image : image).Replace(extBase, ""));
+                            imageList.Items.Add(image.Replace(extBase, ""));
                         else
-                            imageList.Items.Add((image).Replace(extReverse, ""));
+                            imageList.Items.Add(image.Replace(extReverse, ""));
                     }
                     {
                         try
