@@ -756,9 +756,8 @@ namespace MobileSheetsCompanion
                     int index = 0;
                     foreach (float zoom in _curSong.ZoomPerPage)
                     {
-                        float sendZoom = zoom;
                         _ldm.SendSQLCommand("INSERT INTO ZoomPerPage (SongId,Page,Zoom) VALUES (@song,@page,@zoom)",
-                            new[] {"@song", "@page", "@zoom"}, _originalSong.Id, index, sendZoom);
+                            new[] {"@song", "@page", "@zoom"}, _originalSong.Id, index, zoom);
                         index++;
                     }
 
