@@ -1667,8 +1667,8 @@ namespace MobileSheetsCompanion
                 {
                     if (_curSong.IsPdf)
                         imageLoadingText.Text = "Loading page...";
-                    var curSong = _curSong.GetImageIndex((int)pageSlider.Value);
-                    if (curSong == index && _previewer != null)
+                    var imageIndex = _curSong.GetImageIndex((int)pageSlider.Value);
+                    if (imageIndex == index && _previewer != null)
                     {
                         _pageCount = _previewer.ReloadCurrentImage(Settings._previewImages);
                         _ignoreChange = true;
