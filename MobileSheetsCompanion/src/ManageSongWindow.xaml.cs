@@ -1701,7 +1701,7 @@ namespace MobileSheetsCompanion
         private void btnConvert_Click(object sender, RoutedEventArgs e)
         {
             bool addAfter = cbAddAfter.IsChecked == true;
-            string deleteIndex = null;
+            string deletedPdf = null;
             // Converted images cannot be added while a PDF is present. Yes removes the PDF, No
             // converts without adding, and Cancel aborts.
             if(cbAddAfter.IsChecked == true && _curSong.Images.Count > 0 && _curSong.Images[0].EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
@@ -1712,7 +1712,7 @@ namespace MobileSheetsCompanion
                 {
                     try
                     {
-                        deleteIndex = _curSong.Images[0];
+                        deletedPdf = _curSong.Images[0];
                         DeleteImage(0);
                     }
                     catch(Exception)
@@ -1728,7 +1728,7 @@ namespace MobileSheetsCompanion
                     return;
                 }
             }
-            var convDlg = new PdfConvertDlg(_previewer, deleteIndex) { Owner = this };
+            var convDlg = new PdfConvertDlg(_previewer, deletedPdf) { Owner = this };
             if(convDlg.ShowDialog() == true)
             {
                 if (addAfter && convDlg.Images != null && convDlg.Images.Length > 0)
