@@ -185,7 +185,7 @@ namespace MobileSheetsCompanion
         {
             string fileOnly = Path.GetFileName(fileName);
             string newName = "";
-            bool prevUpper = true;
+            bool firstLetter = true;
             bool lastWasSpace = false;
             bool prevWasUpper = false;
             fileOnly = fileOnly.Replace('_', ' ');
@@ -195,9 +195,9 @@ namespace MobileSheetsCompanion
             {
                 if (char.IsUpper(ch))
                 {
-                    // prevUpper is true only for the first character, so no space is placed before
+                    // firstLetter is true only for the first character, so no space is placed before
                     // a leading capital. prevWasUpper keeps a run of capitals together, e.g. "ABC".
-                    if (!prevUpper && !lastWasSpace && !prevWasUpper)
+                    if (!firstLetter && !lastWasSpace && !prevWasUpper)
                         newName += " ";
                     prevWasUpper = true;
                     newName += ch;
@@ -227,7 +227,7 @@ namespace MobileSheetsCompanion
                     newName += ch;
                 }
 
-                prevUpper = false;
+                firstLetter = false;
                 index++;
             }
             titleText.Text = newName;
