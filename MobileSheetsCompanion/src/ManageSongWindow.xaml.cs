@@ -185,7 +185,7 @@ namespace MobileSheetsCompanion
         {
             string fileOnly = Path.GetFileName(fileName);
             string newName = "";
-            bool prevUpper = true;
+            bool firstLetter = true;
             bool lastWasSpace = false;
             bool prevWasUpper = false;
             fileOnly = fileOnly.Replace('_', ' ');
@@ -195,9 +195,9 @@ namespace MobileSheetsCompanion
             {
                 if (char.IsUpper(ch))
                 {
-                    // prevUpper is true only for the first character, so no space is placed before
+                    // firstLetter is true only for the first character, so no space is placed before
                     // a leading capital. prevWasUpper keeps a run of capitals together, e.g. "ABC".
-                    if (!prevUpper && !lastWasSpace && !prevWasUpper)
+                    if (!firstLetter && !lastWasSpace && !prevWasUpper)
                         newName += " ";
                     prevWasUpper = true;
                     newName += ch;
@@ -227,7 +227,7 @@ namespace MobileSheetsCompanion
                     newName += ch;
                 }
 
-                prevUpper = false;
+                firstLetter = false;
                 index++;
             }
             titleText.Text = newName;
@@ -756,9 +756,8 @@ namespace MobileSheetsCompanion
                     int index = 0;
                     foreach (float zoom in _curSong.ZoomPerPage)
                     {
-                        float sendZoom = zoom;
                         _ldm.SendSQLCommand("INSERT INTO ZoomPerPage (SongId,Page,Zoom) VALUES (@song,@page,@zoom)",
-                            new[] {"@song", "@page", "@zoom"}, _originalSong.Id, index, sendZoom);
+                            new[] {"@song", "@page", "@zoom"}, _originalSong.Id, index, zoom);
                         index++;
                     }
 
@@ -1479,9 +1478,9 @@ namespace MobileSheetsCompanion
                     {
                         index = image.IndexOf(extBase);
                         if (index >= 0)
-                            imageList.Items.Add((index == 0 ? image : image).Replace(extBase, ""));
+                            imageList.Items.Add(image.Replace(extBase, ""));
                         else
-                            imageList.Items.Add((image).Replace(extReverse, ""));
+                            imageList.Items.Add(image.Replace(extReverse, ""));
                     }
                     {
                         try
@@ -1668,8 +1667,8 @@ namespace MobileSheetsCompanion
                 {
                     if (_curSong.IsPdf)
                         imageLoadingText.Text = "Loading page...";
-                    var curSong = _curSong.GetImageIndex((int)pageSlider.Value);
-                    if (curSong == index && _previewer != null)
+                    var imageIndex = _curSong.GetImageIndex((int)pageSlider.Value);
+                    if (imageIndex == index && _previewer != null)
                     {
                         _pageCount = _previewer.ReloadCurrentImage(Settings._previewImages);
                         _ignoreChange = true;
@@ -1702,7 +1701,7 @@ namespace MobileSheetsCompanion
         private void btnConvert_Click(object sender, RoutedEventArgs e)
         {
             bool addAfter = cbAddAfter.IsChecked == true;
-            string deleteIndex = null;
+            string deletedPdf = null;
             // Converted images cannot be added while a PDF is present. Yes removes the PDF, No
             // converts without adding, and Cancel aborts.
             if(cbAddAfter.IsChecked == true && _curSong.Images.Count > 0 && _curSong.Images[0].EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
@@ -1713,7 +1712,7 @@ namespace MobileSheetsCompanion
                 {
                     try
                     {
-                        deleteIndex = _curSong.Images[0];
+                        deletedPdf = _curSong.Images[0];
                         DeleteImage(0);
                     }
                     catch(Exception)
@@ -1729,7 +1728,7 @@ namespace MobileSheetsCompanion
                     return;
                 }
             }
-            var convDlg = new PdfConvertDlg(_previewer, deleteIndex) { Owner = this };
+            var convDlg = new PdfConvertDlg(_previewer, deletedPdf) { Owner = this };
             if(convDlg.ShowDialog() == true)
             {
                 if (addAfter && convDlg.Images != null && convDlg.Images.Length > 0)
