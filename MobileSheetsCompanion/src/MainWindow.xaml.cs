@@ -116,7 +116,7 @@ public partial class MainWindow : Window
             _connectionDialog = new TabletConnection(_connectionHandler,this);
         }
         else {
-            _connectionHandler = new ConnectionHandler(this,Settings._broadcastPort,16569,16568);
+            _connectionHandler = new ConnectionHandler(this,Settings._broadcastPort,LibraryStorage.Settings.DEFAULT_SEND_PORT,LibraryStorage.Settings.DEFAULT_RECEIVE_PORT);
             _connectionDialog = null;
         }
     }
@@ -225,10 +225,10 @@ public partial class MainWindow : Window
 	    string tabletIP = connDoc.GetString("ManualTabletIPAddress","192.168.0.1");
 	    IPAddress ipaddress = null;
 	    if(IPAddress.TryParse(tabletIP,out ipaddress)) {
-		Settings._manualTabletIP = new IPEndPoint(ipaddress,16569);
+		Settings._manualTabletIP = new IPEndPoint(ipaddress,LibraryStorage.Settings.DEFAULT_SEND_PORT);
 	    }
 	    else {
-		Settings._manualTabletIP = new IPEndPoint(IPAddress.Parse("192.168.0.1"),16569);
+		Settings._manualTabletIP = new IPEndPoint(IPAddress.Parse("192.168.0.1"),LibraryStorage.Settings.DEFAULT_SEND_PORT);
 	    }
 
 	    Settings._syncMode = (Settings.ConnectionType)connDoc.GetInt("SyncMode",(int)Settings._syncMode);
@@ -1406,7 +1406,7 @@ public partial class MainWindow : Window
 
 	if(dlg.ShowDialog() == true) {          
 	    addr = dlg.IPAddress;
-	    Settings._manualTabletIP = new IPEndPoint(new IPAddress(addr),16569);
+	    Settings._manualTabletIP = new IPEndPoint(new IPAddress(addr),LibraryStorage.Settings.DEFAULT_SEND_PORT);
 
 	    PreferenceDocument connDoc = new PreferenceDocument("connection_settings");
 	    if(connDoc.Open(true)) {
