@@ -131,8 +131,8 @@ namespace MobileSheetsCompanion
                     tf.WriteLine(_updatesEnabled ? "true" : "false");
                     _prefs._defaultDifficulty = cbDifficulty.SelectedIndex;
                     tf.WriteLine(_prefs._defaultDifficulty);
-                    // Fixed marker written between difficulty and the subdirectory flag.
-                    tf.WriteLine(10506); // add a #10506
+                    // The app version, written between difficulty and the subdirectory flag.
+                    tf.WriteLine(MainWindow.VERSION);
                     _prefs._defaultCreateSubDirs = cbSubDirs.IsChecked == true;
                     tf.WriteLine(_prefs._defaultCreateSubDirs ? "true" : "false");
                     tf.Flush();
