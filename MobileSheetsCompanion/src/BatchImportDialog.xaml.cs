@@ -215,7 +215,7 @@ namespace MobileSheetsCompanion
             this._artist = this.tbArtist.Text.Trim();
             this._album = this.tbAlbum.Text.Trim();
             // Relies on cbGenre having a selection, since a negative index would throw here.
-            this._genre = (string)genreList[cbGenre.SelectedIndex];
+            this._genre = genreList[cbGenre.SelectedIndex];
             this._custom = this.tbCustom.Text;
             this._metaSubDirs = this.cbSubMetadata.IsChecked == true;
             this._recursiveScan = this.cbScanSubs.IsChecked == true;
