@@ -963,21 +963,21 @@ namespace MobileSheetsCompanion
             {
                 tempSong.ZoomPerPage.Add(100);
             }
-            Song h = _ldm.AddSong(title, ovAlbum == null ? _album : ovAlbum, ovArtist == null ? _artist : ovArtist, count, 0, false, tempSong.Images,
+            Song song = _ldm.AddSong(title, ovAlbum == null ? _album : ovAlbum, ovArtist == null ? _artist : ovArtist, count, 0, false, tempSong.Images,
                 ovGenre == null ? _genre : ovGenre, _sourceType, new List<string>(), new List<string>(), tempSong.ZoomPerPage,
                 _key, 0, _custom, _copyLocation, _sdPath, _removablePath, "", _createSubDirs, false);
 
-            if (h != null)
+            if (song != null)
             {
                 // Each page's local image is set to the source file at the same index, which
                 // relies on LocalImages matching fileList in order.
-                for (int i = 0; i < h.LocalImages.Count; i++)
+                for (int i = 0; i < song.LocalImages.Count; i++)
                 {
-                    h.LocalImages[i] = fileList[i];
+                    song.LocalImages[i] = fileList[i];
                 }
-                songs.Add(h);
+                songs.Add(song);
             }
-            return h != null;
+            return song != null;
         }
 
         /// <summary>
