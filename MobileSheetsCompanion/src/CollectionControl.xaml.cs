@@ -717,7 +717,7 @@ namespace MobileSheetsCompanion
 					//if shift is not pressed clear the selectedItems
 					if (!Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))
 					{
-						(librarySongList).SelectedItems.Clear();
+						librarySongList.SelectedItems.Clear();
 					}
 
 					((MyListViewItem)dObj).IsSelected = true;
