@@ -17,13 +17,13 @@ namespace MobileSheetsCompanion
         public static int _maxLinksAllowed = 2;
         public static bool _previewImages = true;
         public static bool _ignoreArticles = true;
-        public static IPEndPoint _manualTabletIP = new IPEndPoint( IPAddress.Parse( "192.168.0.1" ), 16569 );
-        public static int _broadcastPort = 8888;
+        public static IPEndPoint _manualTabletIP = new IPEndPoint( IPAddress.Parse( "192.168.0.1" ), LibraryStorage.Settings.DEFAULT_SEND_PORT );
+        public static int _broadcastPort = LibraryStorage.Settings.DEFAULT_BROADCAST_RECEIVE_PORT;
         /// <summary>
         /// Send and receive ports must differ; the manual tablet address uses the send port.
         /// </summary>
-        public static int _sendPort = 16569;
-        public static int _recvPort = 16568;
+        public static int _sendPort = LibraryStorage.Settings.DEFAULT_SEND_PORT;
+        public static int _recvPort = LibraryStorage.Settings.DEFAULT_RECEIVE_PORT;
 
         public enum ConnectionType
         {
