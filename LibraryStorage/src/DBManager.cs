@@ -1397,7 +1397,9 @@ namespace LibraryStorage
                 {
                     // SELECT * positions: 0 is Id, 2 is Name and 3 is PageNum. Column 1, SongId,
                     // is skipped because the song is passed in.
-                    bookmark = new Bookmark(reader.GetInt32(TableDefinitions.BOOKMARK_ID_INDEX), reader.GetString(TableDefinitions.BOOKMARK_NAME_INDEX), reader.GetInt32(TableDefinitions.BOOKMARK_PAGENUM_INDEX), song);
+                    bookmark = new Bookmark(reader.GetInt32(TableDefinitions.BOOKMARK_ID_INDEX),
+                        reader.GetString(TableDefinitions.BOOKMARK_NAME_INDEX),
+                        reader.GetInt32(TableDefinitions.BOOKMARK_PAGENUM_INDEX), song);
                     song.Bookmarks.Add(bookmark);
                 }
                 catch (Exception e)
@@ -1441,9 +1443,16 @@ namespace LibraryStorage
                     // ZoomEnd 10. This matches the CreateTables layout and also the order the
                     // upgrade steps add them (Zoom at 10, Version at 12, ZoomEnd at 14). Adding a
                     // column anywhere but the end shifts these indexes.
-                    link = new Link(reader.GetInt32(TableDefinitions.LINKS_ID_INDEX), reader.GetFloat(TableDefinitions.LINKS_START_POINTX_INDEX), reader.GetFloat(TableDefinitions.LINKS_START_POINTY_INDEX), reader.GetFloat(TableDefinitions.LINKS_END_POINTX_INDEX),
-                        reader.GetFloat(TableDefinitions.LINKS_END_POINTY_INDEX), reader.GetInt32(TableDefinitions.LINKS_START_PAGE_INDEX), reader.GetInt32(TableDefinitions.LINKS_END_PAGE_INDEX), reader.GetFloat(TableDefinitions.LINKS_ZOOM_START_INDEX),
-                        reader.GetFloat(TableDefinitions.LINKS_ZOOM_END_INDEX), song, reader.GetInt32(TableDefinitions.LINKS_VERSION_INDEX));
+                    link = new Link(reader.GetInt32(TableDefinitions.LINKS_ID_INDEX),
+                        reader.GetFloat(TableDefinitions.LINKS_START_POINTX_INDEX),
+                        reader.GetFloat(TableDefinitions.LINKS_START_POINTY_INDEX),
+                        reader.GetFloat(TableDefinitions.LINKS_END_POINTX_INDEX),
+                        reader.GetFloat(TableDefinitions.LINKS_END_POINTY_INDEX),
+                        reader.GetInt32(TableDefinitions.LINKS_START_PAGE_INDEX),
+                        reader.GetInt32(TableDefinitions.LINKS_END_PAGE_INDEX),
+                        reader.GetFloat(TableDefinitions.LINKS_ZOOM_START_INDEX),
+                        reader.GetFloat(TableDefinitions.LINKS_ZOOM_END_INDEX), song,
+                        reader.GetInt32(TableDefinitions.LINKS_VERSION_INDEX));
                     song.Links.Add(link);
                 }
                 catch (Exception e)
@@ -1722,7 +1731,8 @@ namespace LibraryStorage
             {
                 try
                 {
-                    CustomGenre genre = new CustomGenre(reader.GetInt32(TableDefinitions.CUSTOM_GENRES_ID_INDEX), reader.GetString(TableDefinitions.CUSTOM_GENRES_NAME_INDEX));
+                    CustomGenre genre = new CustomGenre(reader.GetInt32(TableDefinitions.CUSTOM_GENRES_ID_INDEX),
+                        reader.GetString(TableDefinitions.CUSTOM_GENRES_NAME_INDEX));
                     customGenres.Add(genre);
                 }
                 catch (Exception e)
