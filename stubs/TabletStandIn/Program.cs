@@ -1,5 +1,5 @@
-// Stand-in for the tablet, a device this machine lacks. It plays the tablet's side of the tablet
-// protocol (design note tablet-protocol.md, sections 2.3, 2.5 and 5) on loopback only, so that
+// Stand-in for the tablet, a device this machine lacks. It plays the tablet's side of the protocol
+// that the companion's SocketConnector speaks, on loopback only, so that
 // the companion's connection code runs without a tablet. Everything it answers comes from what it
 // holds on disk: <root>/mobilesheets.db, built and read through the project's own LibraryStorage,
 // and the files under <root>/storage. It always reports the free version.
