@@ -380,8 +380,8 @@ namespace MobileSheetsCompanion
 
         protected void ImportDirectory(string currentDir, string ovArtist, string ovAlbum, string ovGenre, List<Song> songs)
         {
-            List<string> pngsInDir = new List<string>();
-            bool firstPngFound = false;
+            List<string> imagesInDir = new List<string>();
+            bool firstImageFound = false;
             string[] files = GetDirFiles(currentDir);
             if (files == null)
             {
@@ -401,23 +401,23 @@ namespace MobileSheetsCompanion
                     string fileName = Path.GetFileName(file);
                     string ext = Path.GetExtension(file);
                     bool isPDF = ext.Equals(".pdf", StringComparison.OrdinalIgnoreCase);
-                    bool isPNG = _scanImages && !isPDF && (ext.Equals(".jpg", StringComparison.OrdinalIgnoreCase) ||
+                    bool isImage = _scanImages && !isPDF && (ext.Equals(".jpg", StringComparison.OrdinalIgnoreCase) ||
                         ext.Equals(".gif", StringComparison.OrdinalIgnoreCase) || ext.Equals(".bmp", StringComparison.OrdinalIgnoreCase) ||
                         ext.Equals(".png", StringComparison.OrdinalIgnoreCase));
 
                     // A PDF, or an image whose path is not close to the first image of the pending
                     // group, closes that group first. The group becomes its own song before the
                     // current file is handled. The new image then starts the next group.
-                    if ((_scanPDF && isPDF != false) || (isPNG != false && firstPngFound != false && NamesAreClose(file, pngsInDir[0], 3) == false))
+                    if ((_scanPDF && isPDF != false) || (isImage != false && firstImageFound != false && NamesAreClose(file, imagesInDir[0], 3) == false))
                     {
-                        if (firstPngFound)
+                        if (firstImageFound)
                         {
-                            firstPngFound = false;
+                            firstImageFound = false;
                             // The counter goes up before addImages so the status text can show the
                             // song number. It is taken back when addImages returns false, which
                             // happens when the group is skipped as a duplicate or gets no song.
                             _totalSum += 1;
-                            if (addImages(pngsInDir, ovArtist, ovAlbum, ovGenre, songs) == false)
+                            if (addImages(imagesInDir, ovArtist, ovAlbum, ovGenre, songs) == false)
                             {
                                 _totalSum -= 1;
                             }
@@ -425,7 +425,7 @@ namespace MobileSheetsCompanion
                             {
                                 SetText("Adding Song #" + _totalSum + " - " + fileName);
                             }
-                            pngsInDir.Clear();
+                            imagesInDir.Clear();
                         }
                         if (isPDF)
                         {
@@ -433,24 +433,24 @@ namespace MobileSheetsCompanion
                         }
                         else
                         {
-                            firstPngFound = true;
-                            pngsInDir.Add(file);
+                            firstImageFound = true;
+                            imagesInDir.Add(file);
                         }
                     }
-                    else if (_scanImages && isPNG != false)
+                    else if (_scanImages && isImage != false)
                     {
-                        firstPngFound = true;
-                        pngsInDir.Add(file);
+                        firstImageFound = true;
+                        imagesInDir.Add(file);
                     }
                     else if (ext.Equals(".fh", StringComparison.OrdinalIgnoreCase))
                     {
                         // A pending image group is flushed first, so it never merges with the
                         // pages extracted from the Freehand file.
-                        if (firstPngFound)
+                        if (firstImageFound)
                         {
-                            firstPngFound = false;
+                            firstImageFound = false;
                             _totalSum += 1;
-                            if (addImages(pngsInDir, ovArtist, ovAlbum, ovGenre, songs) == false)
+                            if (addImages(imagesInDir, ovArtist, ovAlbum, ovGenre, songs) == false)
                             {
                                 _totalSum -= 1;
                             }
@@ -458,7 +458,7 @@ namespace MobileSheetsCompanion
                             {
                                 SetText("Adding Song #" + _totalSum + " - " + fileName);
                             }
-                            pngsInDir.Clear();
+                            imagesInDir.Clear();
                         }
                         // Each Freehand file becomes one song whose pages are the images extracted
                         // from it. An empty or null result produces no song.
@@ -516,16 +516,16 @@ namespace MobileSheetsCompanion
             // of this folder. This happens before subfolders are scanned.
             try
             {
-                if (firstPngFound)
+                if (firstImageFound)
                 {
                     _totalSum += 1;
-                    if (addImages(pngsInDir, ovArtist, ovAlbum, ovGenre, songs) == false)
+                    if (addImages(imagesInDir, ovArtist, ovAlbum, ovGenre, songs) == false)
                     {
                         _totalSum -= 1;
                     }
-                    else if (pngsInDir.Count > 0)
+                    else if (imagesInDir.Count > 0)
                     {
-                        SetText("Adding Song #" + _totalSum + " - " + pngsInDir[0]);
+                        SetText("Adding Song #" + _totalSum + " - " + imagesInDir[0]);
                     }
                 }
 
